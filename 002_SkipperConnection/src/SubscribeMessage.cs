@@ -1,0 +1,24 @@
+using Newtonsoft.Json;
+
+namespace Skipper.Connection
+{
+    internal class SubscribeMessage
+    {
+        [JsonProperty("subscribe")]
+        public SubscribeMessagePath[]? Subscribe { get; set; }
+        [JsonProperty("context")]
+        public string Context { get; set; } = "vessels.self";
+    }
+
+    internal class SubscribeMessagePath
+    {
+        [JsonProperty("path")]
+        public string? Path { get; set; }
+        [JsonProperty("period")]
+        public int Period { get; set; }
+        [JsonProperty("policy")]
+        public string? Policy { get; set; }
+        [JsonProperty("minPeriod")]
+        public int MinPeriod { get; set; }
+    }
+}

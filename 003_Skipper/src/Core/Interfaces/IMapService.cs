@@ -1,0 +1,11 @@
+using Skipper.Core.Configuration;
+
+namespace Skipper.Core.Interfaces;
+
+/// <summary>
+/// Map service exposing its settings section.
+/// </summary>
+public interface IMapService
+{
+    ConfigurationSection Configuration { get; }
+}

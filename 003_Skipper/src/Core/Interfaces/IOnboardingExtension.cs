@@ -1,0 +1,9 @@
+namespace Skipper.Core.Interfaces;
+
+/// <summary>
+/// Adds steps to onboarding.
+/// </summary>
+public interface IOnboardingExtension
+{
+    void InjectSteps(IOnboardingContext context);
+}

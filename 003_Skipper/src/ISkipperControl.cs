@@ -1,0 +1,9 @@
+namespace Skipper;
+
+/// <summary>
+/// Text shown for the control.
+/// </summary>
+public interface ISkipperControl
+{
+    string DisplayText { get; }
+}

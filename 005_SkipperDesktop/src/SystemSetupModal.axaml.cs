@@ -1,0 +1,16 @@
+using Avalonia.Controls;
+using Skipper.Controls;
+
+namespace Skipper.Desktop;
+
+public partial class SystemSetupModal : ModalWithHeaderTimes
+{
+    public SystemSetupModal() : base()
+    {
+        InitializeComponent();
+        Title = "System Information";
+        StartupLocation = ModalStartupLocation.CenterOwner;
+        // Compiled XAML bindings expect a SystemInformation here; each dialog gets its own.
+        DataContext = new Models.SystemInformation();
+    }
+}
