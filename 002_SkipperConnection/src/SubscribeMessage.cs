@@ -4,8 +4,10 @@ namespace Skipper.Connection
 {
     internal class SubscribeMessage
     {
-        [JsonProperty("subscribe")]
+        [JsonProperty("subscribe", NullValueHandling = NullValueHandling.Ignore)]
         public SubscribeMessagePath[]? Subscribe { get; set; }
+        [JsonProperty("unsubscribe", NullValueHandling = NullValueHandling.Ignore)]
+        public SubscribeMessagePath[]? Unsubscribe { get; set; }
         [JsonProperty("context")]
         public string Context { get; set; } = "vessels.self";
     }

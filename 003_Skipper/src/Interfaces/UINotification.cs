@@ -37,11 +37,11 @@ namespace Skipper.Interfaces
         private DateTime _Created = DateTime.UtcNow;
 
         /// <summary>
-        /// None and Normal are not alerts; every other state is.
+        /// Nominal and Normal are not alerts; every other state is.
         /// </summary>
         public bool IsAlertState()
         {
-            return State != NotificationState.None && State != NotificationState.Normal;
+            return State != NotificationState.Nominal && State != NotificationState.Normal;
         }
         /// <summary>
         /// Copies everything except HasAppeared, which starts false. Created is kept, so the copy

@@ -92,6 +92,14 @@ namespace Skipper.Models
         {
         }
 
+        /// <summary>
+        /// A binding that only names its path, with no subscription.
+        /// </summary>
+        public SKBinding(string path)
+        {
+            Path = path;
+        }
+
         public ISignalKConverter Converter { get; set; }
 
         public string Path { get; }

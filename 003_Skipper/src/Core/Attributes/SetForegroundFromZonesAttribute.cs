@@ -13,7 +13,7 @@ public class SetForegroundFromZonesAttribute(string foregroundExpression) : Bind
 {
     public override BindingChangedCheckResult Check(BindingChangedContext context)
     {
-        BindingInfo? info = context.Binding;
+        BindingInfo info = context.Binding;
         System.Collections.Generic.IEnumerable<ControlPropertyInfo> all = context.Properties;
 
         BindingChangedCheckResult result = new BindingChangedCheckResult();

@@ -5,7 +5,7 @@ namespace Skipper.Core.Helper;
 
 public static class ObjectHelpers
 {
-    public static double? GetDouble(object? value)
+    public static double? GetDouble(this object? value)
     {
         switch (value)
         {

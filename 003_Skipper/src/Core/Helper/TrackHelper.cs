@@ -118,8 +118,8 @@ public static class TrackHelper
             // Check for possible restart condition
             if (timeSinceLastActivity > options.Value.TimeThreshold && (distance <= options.Value.DistanceMetersMimimum || distance >= options.Value.DistanceMetersMaximum))
             {
-                // If we are in possibleRestart mode and the boat moves significantly, we finalize the track
-                if (possibleRestart && currentTrack.Positions.Count >= 2)
+                // After a long idle time, a jump like that of a restarted device finalizes the track
+                if (currentTrack.Positions.Count >= 2)
                 {
                     // Reached only after more than TimeThreshold without movement, together with a
                     // jump of at most DistanceMetersMimimum or at least DistanceMetersMaximum.

@@ -10,6 +10,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json;
+using Skipper.Core.Models;
 using Splat;
 
 namespace Skipper.Core.Runtime

@@ -194,7 +194,7 @@ public class ExecutionContext : IEnumerable<Execution>
             int max = _runtime.Length;
             for (int i = 0; i < max; i++)
             {
-                if (_context!.IsStopped) break;
+                if (context.IsStopped) break;
                 if (token?.IsCancellationRequested == true)
                     break;
                 var e = _runtime[i];
@@ -224,7 +224,7 @@ public class ExecutionContext : IEnumerable<Execution>
         catch (Exception ex)
         {
         }
-        _context!.End();
+        context.End();
 
     }
 
