@@ -17,7 +17,7 @@ public partial class CommandOutput : ModalWithHeaderTimes
 
     public CommandOutput ShowFullScreen()
     {
-        StartupLocation = ModalStartupLocation.CenterScreen;
+        StartupLocation = ModalStartupLocation.Fill;
         return this;
     }
 

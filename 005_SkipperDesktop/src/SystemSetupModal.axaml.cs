@@ -9,7 +9,7 @@ public partial class SystemSetupModal : ModalWithHeaderTimes
     {
         InitializeComponent();
         Title = "System Information";
-        StartupLocation = ModalStartupLocation.CenterOwner;
+        StartupLocation = ModalStartupLocation.Center;
         // Compiled XAML bindings expect a SystemInformation here; each dialog gets its own.
         DataContext = new Models.SystemInformation();
     }

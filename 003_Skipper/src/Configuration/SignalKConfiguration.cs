@@ -1,5 +1,5 @@
 using System.Windows.Input;
-using Newtonsoft.Json;
+using System.Runtime.Serialization;
 using ReactiveUI;
 using Skipper.Core.Attributes;
 using Skipper.Core.Configuration;
@@ -30,9 +30,9 @@ public class SignalKConfiguration : ConfigurationSection
         DescribeProperty(nameof(SaveAndConnect), "fa-solid fa-plug", "Save and connect", clickCommand: SaveAndConnect, group: group);
     }
 
+    [DataMember]
     public string? ServerAddress { get; set; }
 
-    [JsonIgnore]
     public ICommand SaveAndConnect { get; }
 
     public override string GetDescription() => "Signal K server";

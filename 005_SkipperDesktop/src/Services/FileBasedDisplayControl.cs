@@ -13,5 +13,9 @@ internal abstract class FileBasedDisplayControl : IDisplayControl
         return Task.FromResult(1.0);
     }
 
+    public abstract Task SetBrightness(double brightness);
+
+    public bool IsPresent => System.IO.File.Exists(GetControlFilePath());
+
     public string DisplayName { get; protected set; } = "Generic File-Based Display";
 }

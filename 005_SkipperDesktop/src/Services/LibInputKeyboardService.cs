@@ -164,8 +164,8 @@ internal class LibInputKeyboardService
         {
             // These locals keep the delegates reachable. If they were collected, libinput would
             // call into freed thunks through the function pointers passed below.
-            var openCallback = OpenRestricted;
-            var closeCallback = CloseRestricted;
+            OpenRestrictedCallback openCallback = OpenRestricted;
+            CloseRestrictedCallback closeCallback = CloseRestricted;
 
             var interfaceStruct = new libinput_interface()
             {

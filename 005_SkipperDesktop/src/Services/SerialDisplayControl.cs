@@ -17,6 +17,8 @@ internal abstract class SerialDisplayControl : IDisplayControl
 
     protected abstract string GetPortName();
 
+    public bool IsPresent => System.IO.File.Exists(GetPortName());
+
     protected abstract string GetBrightnessCommand();
 
     protected abstract bool ParseBrightnessResponse(string response, out double value);

@@ -37,9 +37,11 @@ public class SettingFromProperty(PropertyDescriptor descriptor, ConfigurationSec
     public ICommand? ClickCommand => Descriptor.ClickCommand;
 
     /// <summary>
-    /// The editor bound to the section's property; null for an entry with a command.
+    /// The editor bound to the section's property, built once; null for an entry with a command.
     /// </summary>
-    public Control? BuildEditor() => ClickCommand != null ? null
-        : Descriptor.EditorFactory != null ? Descriptor.EditorFactory(Descriptor, Section)
+    public Control? Editor => ClickCommand != null ? null : _editor ??= Descriptor.EditorFactory != null
+        ? Descriptor.EditorFactory(Descriptor, Section)
         : Locator.Current.GetService<IUI>()!.DefaultSettingEditorFactory(Descriptor, Section);
+
+    private Control? _editor;
 }
