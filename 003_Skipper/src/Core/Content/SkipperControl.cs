@@ -275,6 +275,9 @@ public abstract class SkipperControlModel : ViewModelBase
         }
         else
         {
+            // A literal replaces a binding the property had.
+            if (_bindings.TryGetValue(control, out var previousBindings))
+                previousBindings.ClearPropertyBindings(property);
             var propertyType = property.PropertyType;
             try
             {
