@@ -146,7 +146,7 @@ public class InfluxDbHistoryProvider : IHistoryDataProvider
                     _historyData.ClearError();
                     // Status is written only when it changes, avoiding a notification on every
                     // refresh.
-                    HistoryDataStatus status = (_historyData?.Count ?? 0) > 0 ? HistoryDataStatus.Ok : HistoryDataStatus.NoData;
+                    HistoryDataStatus status = (_historyData?.Count ?? 0) > 0 ? HistoryDataStatus.HasData : HistoryDataStatus.NoData;
                     if (_historyData.Status != status)
                         _historyData.Status = status;
                 }

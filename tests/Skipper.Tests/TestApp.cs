@@ -5,6 +5,7 @@ using Skipper.Desktop;
 using Skipper.Desktop.Services;
 
 [assembly: AvaloniaTestApplication(typeof(Skipper.Tests.TestApp))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Skipper.Tests;

@@ -37,11 +37,10 @@ public class SettingFromProperty(PropertyDescriptor descriptor, ConfigurationSec
     public ICommand? ClickCommand => Descriptor.ClickCommand;
 
     /// <summary>
-    /// The editor bound to the section's property, built once; null for an entry with a command.
+    /// Builds a new editor bound to the section's property on every read; null for an entry with a
+    /// command.
     /// </summary>
-    public Control? Editor => ClickCommand != null ? null : _editor ??= Descriptor.EditorFactory != null
+    public Control? Editor => ClickCommand != null ? null : Descriptor.EditorFactory != null
         ? Descriptor.EditorFactory(Descriptor, Section)
         : Locator.Current.GetService<IUI>()!.DefaultSettingEditorFactory(Descriptor, Section);
-
-    private Control? _editor;
 }

@@ -84,6 +84,12 @@ public class SignalKService : ISignalKService
     private async Task KeepConnected(Uri serverUri, CancellationToken token)
     {
         var log = Locator.Current.GetService<ILog>();
+        // A loop that a later Connect cancelled leaves the status to the new one.
+        void SetStatus(SignalKConnectionStatus status)
+        {
+            if (!token.IsCancellationRequested)
+                _status.Set(status);
+        }
         while (!token.IsCancellationRequested)
         {
             var closed = new TaskCompletionSource<Exception?>();
@@ -91,9 +97,9 @@ public class SignalKService : ISignalKService
             _client.Closed += onClosed;
             try
             {
-                _status.Set(SignalKConnectionStatus.Connecting);
+                SetStatus(SignalKConnectionStatus.Connecting);
                 await _client.ConnectAsync(serverUri, token);
-                _status.Set(SignalKConnectionStatus.Connected);
+                SetStatus(SignalKConnectionStatus.Connected);
                 log?.LogInformation($"Connected to Signal K server {serverUri}");
                 await Resubscribe(false);
                 _lastException = await closed.Task.WaitAsync(token);
@@ -111,7 +117,7 @@ public class SignalKService : ISignalKService
             {
                 _client.Closed -= onClosed;
             }
-            _status.Set(SignalKConnectionStatus.Disconnected);
+            SetStatus(SignalKConnectionStatus.Disconnected);
             try { await Task.Delay(5000, token); } catch (OperationCanceledException) { break; }
         }
     }
