@@ -66,4 +66,7 @@ wait_for "http://$SIGNALK_ADDRESS/signalk"
 wait_for "$INFLUXDB1_ADDRESS/ping"
 wait_for "$INFLUXDB2_ADDRESS/health"
 
-dotnet test Skipper.sln --no-build -nologo
+status=0
+dotnet test Skipper.sln --no-build -nologo 2>&1 | tee "$WORK/test.log" || status=$?
+sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\).*/\2 passed, \1 failed/p' "$WORK/test.log"
+exit $status
