@@ -3,7 +3,7 @@
 # repository), starts them on 127.0.0.1, and stops them afterwards.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-SERVERS=${SKIPPER_SERVERS:-/opt/skipper-servers}
+SERVERS=${SKIPPER_SERVERS:-${XDG_CACHE_HOME:-$HOME/.cache}/skipper-servers}
 WORK=$(mktemp -d)
 PIDS=()
 cleanup() { for pid in "${PIDS[@]}"; do kill "$pid" 2>/dev/null || true; done; rm -rf "$WORK"; }
