@@ -79,7 +79,7 @@ public class InfluxDbTests
     }
 
     [AvaloniaFact]
-    public async Task PluginIsLoadedAndItsProviderRegistered()
+    public void PluginIsLoadedAndItsProviderRegistered()
     {
         Assert.Contains(Locator.Current.GetService<IPluginManager>()!.LoadedPlugins, p => p is InfluxDbPlugin);
         Assert.IsType<Skipper.InfluxDb.Services.InfluxDbService>(Locator.Current.GetService<IInfluxDbService>());
@@ -88,7 +88,6 @@ public class InfluxDbTests
         Assert.Equal((30000, 5000, true, 120000), (description.MinimumInterval, description.DefaultSamplingInterval, description.ShowRefreshInterval, description.RefreshIntervalMaximum));
         Assert.Equal("InfluxDbHistoryProviderEditor", description.EditorFactory.Name);
         Assert.Null(Locator.Current.GetService<IHistoryDataSetsManager>()!.GetProvider(new HistoryDataSet { Provider = "InfluxDB", Binding = "no binding" }));
-        await Task.CompletedTask;
     }
 
     [AvaloniaFact]
