@@ -94,9 +94,6 @@ public static class TrackHelper
             currentTrack.Values.Add(currentPosition.Speed);
         }
 
-        // Track possible boat restart
-        bool possibleRestart = false;
-
         for (int i = 1; i < positions.Count; i++)
         {
             var previousPoint = positions[i - 1];
@@ -126,7 +123,6 @@ public static class TrackHelper
                     // With the defaults, 6 minutes idle and a 600 m jump qualifies.
                     currentTrack.FinishedDate = previousPoint.Time;
                     AddNewTrack(currentPoint);
-                    possibleRestart = false;
                     lastPoint = currentPoint.Time;
                     length = 0;
                 }
