@@ -7,6 +7,7 @@ using Skipper.Configuration;
 using Skipper.Connection.Model;
 using Skipper.Connection.Services;
 using Skipper.Converters;
+using Skipper.Core;
 using Skipper.Core.Content;
 using Skipper.Core.Interfaces;
 using Skipper.Core.Models;
@@ -72,6 +73,37 @@ public class SignalKTests
 
         service.CleanupBindings();
         Assert.DoesNotContain("navigation.speedOverGround", service.SubscribedPaths);
+    }
+
+    public class NumberModel : SkipperControlModel<NumericUpDown>
+    {
+        public Expression<decimal?> Value { get; set; }
+        public Expression<bool> Focusable { get; set; }
+
+        protected override void BindProperties(NumericUpDown obj, ControlDefaults defaults)
+        {
+            SetPropertyOrBind(Value, obj, NumericUpDown.ValueProperty, defaults);
+            SetPropertyOrBind(Focusable, obj, NumericUpDown.FocusableProperty, defaults);
+        }
+    }
+
+    [AvaloniaFact]
+    public void ControlModelSetsNullableLiteralsAndTheControlsOwnDefaults()
+    {
+        var model = new NumberModel();
+        var control = new SkipperControl { Type = "number" };
+        control.Properties["Value"] = "2.5";
+        model.LoadProperties(control);
+        var box = (NumericUpDown)model.BuildControl(new ControlDefaults());
+        Assert.Equal(2.5m, box.Value);
+        // No value: the default NumericUpDown gives Focusable, not the property's own.
+        Assert.True(box.Focusable);
+
+        // A required unit is proposed for a path the server has no meta data for.
+        var check = new CheckRequiredBindingUnitsAttribute("Value", "kn").Check(
+            new BindingChangedContext(new BindingInfo { Path = "navigation.no.such.path" }, [], null));
+        Assert.True(check.IsActionAvailable);
+        Assert.Contains("unit=kn", check.ProposedChanges.Single().Value);
     }
 
     [AvaloniaFact]

@@ -21,7 +21,7 @@ namespace Skipper.Controls
         /// Modal with only a close command; there is no done command.
         /// </summary>
         public static readonly StyledProperty<ICommand> CloseCommandProperty =
-            AvaloniaProperty.Register<ModalWithHeader, ICommand>(nameof(CloseCommand));
+            AvaloniaProperty.Register<ModalWithHeaderTimes, ICommand>(nameof(CloseCommand));
 
         public ICommand CloseCommand
         {

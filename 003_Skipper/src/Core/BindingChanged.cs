@@ -79,7 +79,7 @@ public class CheckRequiredBindingUnitsAttribute : BindingChangedAttribute
         IEnumerable<ControlPropertyInfo> properties = context.Properties;
         BindingChangedCheckResult result = new BindingChangedCheckResult();
         var p = properties.FirstOrDefault(u => u.Name == _expressionName);
-        if(Locator.Current.GetService<ISignalKService>().GetPathInfo(binding.Path).Units!=_bindingUnits)
+        if(Locator.Current.GetService<ISignalKService>().GetPathInfo(binding.Path)?.Units!=_bindingUnits)
         {
             // Edits the instance produced by Parse rather than context.Binding, so the check
             // leaves the current binding as it is.
@@ -176,14 +176,15 @@ public class SetTitleUnitsFromMetaAttribute : BindingChangedAttribute
         // result proposes nothing.
         var title = _preferShort ? context.SuggestionPath?.ShortName : context.SuggestionPath?.LongName;
         if (title == null) title = pathInfo?.DisplayName;
-        if(!string.IsNullOrEmpty(title) && titleProperty!=null && title!=titleProperty.Value)
+        if(!string.IsNullOrEmpty(title) && titleProperty!=null)
         {
             // Only the first letter is raised, so "speed over ground" becomes "Speed over ground".
             if (Char.IsLower(title[0]))
             {
                 title = string.Concat(title.Substring(0, 1).ToUpper().AsSpan(), title.AsSpan(1));
             }
-            result.ProposedChanges.Add(new ProposedPropertyChange(titleProperty, title));
+            if (title != titleProperty.Value)
+                result.ProposedChanges.Add(new ProposedPropertyChange(titleProperty, title));
 
         }    
 

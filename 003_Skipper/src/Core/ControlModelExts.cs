@@ -84,7 +84,7 @@ namespace Skipper.Core
         /// </summary>
         private static string ClearValue(ReadOnlySpan<char> span)
         {
-            if(span[0]=='\'' && span[^1]=='\'')
+            if(span.Length>1 && span[0]=='\'' && span[^1]=='\'')
             {
                 var end = span.Slice(1, span.Length - 2);
                 if(end.IndexOf('\'')==-1)
@@ -172,9 +172,11 @@ namespace Skipper.Core
                                 len = len + 1;
                             // process key=value
                             dictionary.Add(key, ClearValue(span.Slice(lastSplit+1, len)).ToString());
-                            lastSplit = i;
                             
                         }
+                        lastSplit = i;
+                        // A segment without '=' after this one has no key and is skipped.
+                        key = null;
 
                     }
                 }    

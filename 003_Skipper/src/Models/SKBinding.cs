@@ -69,11 +69,11 @@ namespace Skipper.Models
                 ConverterArgument = converterArgument;
                 ss.Add(path, this, new SKConverterDescriptor { Unit = unit, Type = converterType, Argument = converterArgument });
             }
-            else if (!string.IsNullOrEmpty(FormatOptions?.NumberFormat))
+            else if (!string.IsNullOrEmpty(options?.NumberFormat))
             {
                 // Evaluation of the converter and number format is done when calling Add (see above), as far as 
                 // the client is available. Client does not exit for test purposes, so we simply try the number format here.
-                Value = ((double)0).ToString(FormatOptions.NumberFormat, System.Globalization.CultureInfo.CurrentCulture);
+                Value = ((double)0).ToString(options.NumberFormat, System.Globalization.CultureInfo.CurrentCulture);
             }
         }
 

@@ -51,10 +51,11 @@ public abstract class ActionDefinition : ViewModelBase
     {
         if (!string.IsNullOrWhiteSpace(str))
         {
-            // A segment without "=" makes p[1] throw IndexOutOfRangeException. A repeated key
-            // throws from ToDictionary. Any extra "=" part is dropped.
+            // A segment without "=", such as the empty one after a trailing ';', is skipped. A
+            // repeated key throws from ToDictionary. Any extra "=" part is dropped.
             var args = (from p in str.Split(';', StringSplitOptions.None)
                     .Select(s => s?.Split('=', StringSplitOptions.None) ?? ["", ""])
+                where p.Length > 1
                 select (p[0].Trim(), p[1].Trim())).ToDictionary(p => p.Item1, p => p.Item2);
 
             if (args.TryGetValue("type", out var type) && factories.TryGetValue(type, out var factory))

@@ -198,7 +198,7 @@ public abstract class SkipperControlModel : ViewModelBase
         }
         else
         {
-            var md = property.GetMetadata(property.GetType());
+            var md = property.GetMetadata(control.GetType());
             // SetValue with the metadata default sets a local value that overrides styles.
             // ClearValue lets styled and inherited values apply again.
             if (alwaysClearValue == false)
@@ -292,7 +292,7 @@ public abstract class SkipperControlModel : ViewModelBase
                     else if (propertyType.Name == "Nullable`1")
                     {
                         var nc = new NullableConverter(propertyType);
-                        var converted = nc.ConvertTo(value, propertyType.GenericTypeArguments[0]);
+                        var converted = nc.ConvertFrom(null, CultureInfo.InvariantCulture, value);
                         control.SetValue(property, converted);
                     }
                     else

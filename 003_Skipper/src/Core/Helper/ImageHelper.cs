@@ -22,7 +22,11 @@ namespace Skipper.Core.Helper
         public static async Task<Bitmap> LoadFromResource(Uri resourceUri)
         {
             // Decoding runs on the thread pool, off the caller's thread.
-            return await Task.Run(() => new Bitmap(AssetLoader.Open(resourceUri)));
+            return await Task.Run(() =>
+            {
+                using var stream = AssetLoader.Open(resourceUri);
+                return new Bitmap(stream);
+            });
         }
 
         public static async Task<Bitmap?> LoadFromWeb(Uri url)

@@ -70,12 +70,14 @@ public static class TrackHelper
 
         List<BoatTrack<double?>> tracks = new List<BoatTrack<double?>>();
         BoatTrack<double?> currentTrack = new BoatTrack<double?> { StartedDate = positions[0].Time };
+        currentTrack.AddPosition(positions[0]);
+        currentTrack.Values.Add(positions[0].Speed);
         // Time of the last fix that counted as movement. The gap since then is the idle time
         // checked against TimeThreshold.
         DateTime lastPoint = positions[0].Time;
 
         // Distance, speed, and statistics
-        double length = 0, maxSpeed = 0, speedSum = 0;
+        double length = 0, maxSpeed = positions[0].Speed, speedSum = positions[0].Speed;
 
         // Function to add a new track
         void AddNewTrack(PositionWithTimeSpeed currentPosition)
@@ -85,7 +87,9 @@ public static class TrackHelper
             // Divides by the position count. A track with no positions gives NaN or infinity
             // rather than throwing.
             currentTrack.Average = speedSum / currentTrack.Positions.Count;
-            maxSpeed = 0; // Reset max speed for the new track
+            // The new track's statistics start with its first position
+            maxSpeed = currentPosition.Speed;
+            speedSum = currentPosition.Speed;
             tracks.Add(currentTrack);
 
             // Start a new track
@@ -93,6 +97,9 @@ public static class TrackHelper
             currentTrack.AddPosition(currentPosition);
             currentTrack.Values.Add(currentPosition.Speed);
         }
+
+        // Track possible boat restart
+        bool possibleRestart = false;
 
         for (int i = 1; i < positions.Count; i++)
         {
@@ -106,27 +113,33 @@ public static class TrackHelper
             // the result is NaN, which does not.
             double speed = distance / timeDifference.TotalSeconds;
 
-            length += distance;
-            if (currentPoint.Speed > maxSpeed)
-            {
-                maxSpeed = currentPoint.Speed;
-            }
-            speedSum += currentPoint.Speed;
             // Check for possible restart condition
             if (timeSinceLastActivity > options.Value.TimeThreshold && (distance <= options.Value.DistanceMetersMimimum || distance >= options.Value.DistanceMetersMaximum))
             {
-                // After a long idle time, a jump like that of a restarted device finalizes the track
-                if (currentTrack.Positions.Count >= 2)
+                possibleRestart = true;
+                // If we are in possibleRestart mode and the boat moves significantly, we finalize the track
+                if (possibleRestart && currentTrack.Positions.Count >= 2)
                 {
                     // Reached only after more than TimeThreshold without movement, together with a
                     // jump of at most DistanceMetersMimimum or at least DistanceMetersMaximum.
                     // With the defaults, 6 minutes idle and a 600 m jump qualifies.
                     currentTrack.FinishedDate = previousPoint.Time;
                     AddNewTrack(currentPoint);
+                    possibleRestart = false;
                     lastPoint = currentPoint.Time;
                     length = 0;
+                    // The new track already holds this position, and the jump to it belongs to
+                    // neither track.
+                    continue;
                 }
             }
+
+            length += distance;
+            if (currentPoint.Speed > maxSpeed)
+            {
+                maxSpeed = currentPoint.Speed;
+            }
+            speedSum += currentPoint.Speed;
 
             // Detect movement
             if (speed >= options.Value.MinSpeed)
@@ -212,18 +225,19 @@ public static class TrackHelper
             // same instant.
             gpx.Add(new XElement(ns + "metadata", new XElement(ns + "time", boatTrack.StartedDate.ToUniversalTime().ToString("o"))));
 
-            // Add Track
-            XElement trk = new XElement(ns + "trk");
+            // Add Track, or a route of rtept elements when asRoute is set
+            XElement trk = new XElement(ns + (asRoute ? "rte" : "trk"));
             // The track name uses the current culture's general date format, so it varies by
             // locale.
             trk.Add(new XElement(ns + "name", $"{boatTrack.StartedDate:G}"));
-            XElement trackSegment = new XElement(ns + "trkseg");
+            XElement trackSegment = asRoute ? trk : new XElement(ns + "trkseg");
             // Null Positions produces an empty trkseg rather than an exception.
             foreach (var trackpoint in boatTrack.Positions ?? Enumerable.Empty<PositionWithTime>())
             {
-                trackSegment.Add(CreatePointElement(ns, "trkpt", trackpoint));
+                trackSegment.Add(CreatePointElement(ns, asRoute ? "rtept" : "trkpt", trackpoint));
             }
-            trk.Add(trackSegment);
+            if (!asRoute)
+                trk.Add(trackSegment);
             gpx.Add(trk);
 
             // Build the document

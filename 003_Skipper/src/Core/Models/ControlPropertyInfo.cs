@@ -169,7 +169,7 @@ namespace Skipper.Core.Models
             var binding = property.GetCustomAttribute<BindingAttribute>();
             
             // The property type must be generic; its first type argument is the value type.
-            // Initialisers run in order, so Expression is set before Value.
+            // Initialisers run in order, so Expression and AllowDefaultValue are set before Value.
             var result = new ControlPropertyInfo()
             {
                 Expression = expr,
@@ -182,13 +182,13 @@ namespace Skipper.Core.Models
                 AllowBinding = binding?.AllowBinding ?? true,
                 ForceBindingUnit = binding?.ForceUnits,
                 BindingOnly = binding?.BindingOnly ?? false,
+                AllowDefaultValue = property.GetCustomAttribute<AllowDefaultValue>()?.IsDefaultAllowed ?? true,
                 IsDefault = string.IsNullOrEmpty(expr.Value),
                 DefaultValue = defaultValue,
                 Icon = property.GetCustomAttribute<IconAttribute>()?.Icon ?? "fa-tag",
                 Value = expr.Value,
                 HelpText = property.GetCustomAttribute<HelpAttribute>()?.Help,
                 EditorFactory = property.GetCustomAttribute<EditorAttribute>()?.Factory,
-                AllowDefaultValue = property.GetCustomAttribute<AllowDefaultValue>()?.IsDefaultAllowed ?? true,
                 BindingHelperAttributes = property.GetCustomAttributes<BindingChangedAttribute>().ToArray(),
                 Order = property.GetCustomAttribute<OrderAttribute>()?.Order ?? 0
             };

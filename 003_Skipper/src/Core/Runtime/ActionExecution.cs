@@ -62,7 +62,7 @@ namespace Skipper.Core.Runtime
         }
         public override Task RunAsync(RuntimeContext context, CancellationToken? cancellationToken = default)
         {
-            return _action?.Run();
+            return _action?.Run() ?? Task.CompletedTask;
         }
     }
 }

@@ -312,7 +312,7 @@ namespace Skipper.Core.Runtime
         /// </summary>
         public override string? ToString()
         {
-            return $"'{_Text!.Replace("'","''")}'";
+            return $"'{_Text?.Replace("'","''")}'";
         }
     }
 

@@ -1,4 +1,6 @@
 using Skipper.Core.Models;
+using Skipper.Interfaces;
+using Splat;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 
@@ -182,8 +184,8 @@ public class ExecutionContext : IEnumerable<Execution>
     }
 
     /// <summary>
-    /// Start and IsStopped are applied to different objects: Start is called on the context
-    /// argument, but the stop check and End use the stored _context.
+    /// Start, the stop check and End all use the context argument. A step that throws is logged
+    /// and the run goes on.
     /// </summary>
     public async Task RunAsync(RuntimeContext context, CancellationToken? token = null)
     {
@@ -214,7 +216,7 @@ public class ExecutionContext : IEnumerable<Execution>
                     }
                     catch (Exception ex)
                     {
-
+                        LogStepError(e, ex);
 
                     }
                 }
@@ -229,8 +231,8 @@ public class ExecutionContext : IEnumerable<Execution>
     }
 
     /// <summary>
-    /// Synchronous run. An AsyncExecution step throws NotSupportedException, which is caught, so
-    /// that step is skipped.
+    /// Synchronous run. An AsyncExecution step throws NotSupportedException, which is caught and
+    /// logged like any failing step, so that step is skipped.
     /// </summary>
     public void Run()
     {
@@ -251,6 +253,7 @@ public class ExecutionContext : IEnumerable<Execution>
                 }
                 catch (Exception ex)
                 {
+                    LogStepError(e, ex);
                 }
             }
         }
@@ -260,6 +263,9 @@ public class ExecutionContext : IEnumerable<Execution>
         }
         _context!.End();
     }
+
+    private static void LogStepError(Execution execution, Exception ex) =>
+        Locator.Current.GetService<ILog>()?.LogError($"Step {execution.GetType().Name} failed", ex);
 
     public IEnumerator<Execution> GetEnumerator()=> this._runtime.AsEnumerable().GetEnumerator();
 

@@ -11,8 +11,8 @@ public partial class InstructionsReader
     private const char colorStart = '#';
     public bool EnableLog { get; set; }
     /// <summary>
-    /// Reads top-level instructions. Text after ';' is attached as root.Next, and a second ';'
-    /// replaces that Next rather than extending the chain. Whitespace separates roots.
+    /// Reads top-level instructions. Text after ';' is attached as Next of the instruction before
+    /// it, so ';' extends the chain. Whitespace separates roots.
     /// </summary>
     public IEnumerable<Instruction> ReadInstructions(Span<char> instructions)
     {
@@ -27,10 +27,11 @@ public partial class InstructionsReader
         // another instruction.
         while (index < instructions.Length - 1 && root is not null)
         {
+            var last = root;
             while (  index < instructions.Length-1 && instructions[index]==';')
             {
                 index++;
-                root.Next = ReadInstruction(instructions, ref index);
+                last = last.Next = ReadInstruction(instructions, ref index);
             }
             while ( index < instructions.Length - 1 && Char.IsWhiteSpace(instructions[index])){
             index++;
@@ -105,8 +106,8 @@ public partial class InstructionsReader
     }
 
     /// <summary>
-    /// Finds the closing quote, ignoring a quote that directly follows another quote. With ab''c'
-    /// starting at a, the length is 5.
+    /// Finds the closing quote, skipping each doubled quote. With ab''c' starting at a, the length
+    /// is 5.
     /// </summary>
     private int GetStringLength(Span<char> argument, int index)
     {
@@ -114,10 +115,11 @@ public partial class InstructionsReader
         for (int i = index; i < argument.Length; i++)
         {
             var c = argument[i];
-            if (c == stringLiteral && backslash != stringLiteral)
+            if (c == stringLiteral && backslash != stringLiteral && (i + 1 == argument.Length || argument[i + 1] != stringLiteral))
                 return i - index;
 
-            backslash = c;
+            // The second quote of a pair escapes nothing after it.
+            backslash = c == stringLiteral && backslash == stringLiteral ? ' ' : c;
         }
         return argument.Length - index;
     }
@@ -156,20 +158,21 @@ public partial class InstructionsReader
                     //[1;3]
                     Log($"{nextRange}, {i}, {arguments.Length}");
                     
-                    // The slice drops one extra character before ']'. This assumes FindNext
-                    // returned the index of ']'; for [1;3] the slice holds "1;".
-                    string rangeValue = new string(arguments.Slice(i+1, nextRange-i-2));
+                    // FindNext does not scan the last character, so a ']' there gives the length;
+                    // for [1;3] the slice holds "1;3" either way.
+                    string rangeValue = new string(arguments.Slice(i+1, Math.Min(nextRange, arguments.Length-1)-i-1));
                     int separator = rangeValue.IndexOf(';');
                     // Both bounds are parsed with the invariant culture, so a comma decimal
                     // separator throws here.
                     double minVal = double.Parse(rangeValue.Substring(0, separator).Trim(), System.Globalization.CultureInfo.InvariantCulture);
                     double maxVal = double.Parse(rangeValue.Substring(separator + 1).Trim(), System.Globalization.CultureInfo.InvariantCulture);
                     list.Add(new Range() { Minimum = minVal, Maximum = maxVal });
-                    i = nextRange;
+                    // Past the ']', onto the space before the next argument.
+                    i = nextRange + 1;
                     break;
                 case '\'':
                     int length = GetStringLength(arguments, i + 1);
-                    var value = new string(arguments.Slice(i + 1, length));
+                    var value = new string(arguments.Slice(i + 1, length)).Replace("''", "'");
 
                     // Strings starting with $Binding or $Icon become typed arguments. For an icon,
                     // the "$Icon " prefix is removed.
