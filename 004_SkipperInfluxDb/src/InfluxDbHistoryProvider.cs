@@ -88,17 +88,11 @@ public class InfluxDbHistoryProvider : IHistoryDataProvider
     }
 
     /// <summary>
-    /// Only the first attach after a detach starts a reader; the await keeps this method suspended
-    /// until the loop ends, so the path info below is read only after cancellation.
+    /// Only the first attach after a detach starts a reader; the path info is read before it, so
+    /// the reader converts with the path's units.
     /// </summary>
     public async void OnAttached()
     {
-        if (_readerCancellationToken == null)
-        {
-            _readerCancellationToken = new CancellationTokenSource();
-            await RunReader(_readerCancellationToken.Token);
-        }
-
         // Binding.Value throws if Configure never succeeded, since Binding stays null until then.
         var pathInfo = Locator.Current.GetService<ISignalKService>().GetPathInfo(Binding.Value.Path);
 
@@ -112,6 +106,12 @@ public class InfluxDbHistoryProvider : IHistoryDataProvider
                 Units = pathInfo.Units,
                 Zones = pathInfo.Zones
             };
+        }
+
+        if (_readerCancellationToken == null)
+        {
+            _readerCancellationToken = new CancellationTokenSource();
+            await RunReader(_readerCancellationToken.Token);
         }
     }
 
@@ -150,16 +150,14 @@ public class InfluxDbHistoryProvider : IHistoryDataProvider
                     if (_historyData.Status != status)
                         _historyData.Status = status;
                 }
-
-                _historyData?.EndUpdate();
-                await Task.Delay(RefreshInterval, token);
             }
             catch (TaskCanceledException)
             {
-                // A cancelled delay ends the loop only when this reader's own token was cancelled;
-                // other cancellations retry.
+                // A cancelled request ends the loop only when this reader's own token was
+                // cancelled; other cancellations retry at once.
                 if (token.IsCancellationRequested)
                     break;
+                continue;
             }
             catch (Exception ex)
             {
@@ -167,11 +165,16 @@ public class InfluxDbHistoryProvider : IHistoryDataProvider
                 // without waiting.
                 Locator.Current.GetService<ILog>().LogError("Influx DB Api request failed!", ex);
                 _historyData?.SetError(ex.Message);
+                continue;
             }
             finally
             {
+                // The one EndUpdate of the pass, before the wait.
                 _historyData?.EndUpdate();
             }
+
+            // A cancelled wait ends the loop through its condition.
+            await Task.WhenAny(Task.Delay(RefreshInterval, token));
         }
     }
 

@@ -188,6 +188,10 @@ public class InfluxDbTests
         Assert.Equal((true, false, "http://192.0.2.7:8087", "boat", "skipper", "secret", true),
             (model.ShowV1Tab, model.ShowV2Tab, model.Address, model.ObjectName, model.Login, model.Password, model.IsAuthorizationRequired));
 
+        // A loopback address of the plug-in is the server's own.
+        var (_, loopback) = await LoadFromSignalK(JArray.Parse("""[{ "id": "signalk-to-influxdb2", "data": { "enabled": true, "configuration": { "influxes": [{ "url": "http://127.0.0.1:8086" }] } } }]"""));
+        Assert.Equal("http://192.0.2.7:8086/", loopback.Address);
+
         var (none, _) = await LoadFromSignalK(JArray.Parse("""[{ "id": "signalk-to-influxdb", "data": { "enabled": false, "configuration": { "host": "x" } } }, "odd"]"""));
         Assert.Equal("No InfluxDB configuration found in Signal K!", none.ErrorMessage);
 

@@ -74,12 +74,11 @@ public class InfluxDbService : IInfluxDbService
                 ? await ReadV1(configuration, path, from, to, every, token)
                 : await ReadV2(configuration, path, from, to, every, token);
 
-            var pathInfo = provider.PathInfo ?? Locator.Current.GetService<ISignalKService>()?.GetPathInfo(path);
             historyData.SetPoints(points.Select(p => new HistoryPoint<object>(p.Time, provider.Converter.Convert(new ConvertContext
             {
                 Input = new JValue(p.Value),
                 Key = path,
-                Path = pathInfo,
+                Path = provider.PathInfo,
                 Options = provider.ConverterFormatOptions,
                 Units = provider.Binding.Value.Unit
             }))));

@@ -253,7 +253,7 @@ namespace Skipper.InfluxDb.ViewModel
                                 // A URL that fails to parse, or is null, is kept unchanged.
                                 if (System.Uri.TryCreate(url, System.UriKind.Absolute, out var parsedUri))
                                 {
-                                    if (parsedUri.Host == "localhost")
+                                    if (parsedUri.Host == "localhost" || parsedUri.Host == "127.0.0.1")
                                     {
                                         url = $"{parsedUri.Scheme}://{ip}:{parsedUri.Port}{parsedUri.PathAndQuery}";
                                     }
