@@ -51,6 +51,11 @@ public class DesktopJobsTests
         Press(keyboard, "ABC");
         Press(keyboard, "⌫");
         Assert.Equal("aBb ", box.Text);
+        // Keys typed before existing text go in one after the other.
+        box.CaretIndex = 0;
+        Press(keyboard, "x");
+        Press(keyboard, "y");
+        Assert.Equal("xyaBb ", box.Text);
 
         number.Focus();
         await Until(() => keyboard.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string == "9"));

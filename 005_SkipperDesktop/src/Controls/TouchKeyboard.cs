@@ -301,8 +301,9 @@ public partial class TouchKeyboard : UserControl
     {
         if (_targetTextBox is not null)
         {
+            // The caret goes after the text that replaces the selection, counted from its start.
+            var newCaretIndex = Math.Min(_targetTextBox.SelectionStart, _targetTextBox.SelectionEnd);
             _targetTextBox.SelectedText = text;
-            var newCaretIndex = _targetTextBox.CaretIndex;
             _targetTextBox.CaretIndex = newCaretIndex + text.Length;
         }
         

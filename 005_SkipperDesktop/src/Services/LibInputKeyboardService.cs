@@ -30,6 +30,7 @@ internal class LibInputKeyboardService
     private const int O_RDONLY = 0;
     private const int O_RDWR = 2;
     private const short POLLIN = 0x001;
+    private const int EINTR = 4;
 
     private Thread _thread;
 
@@ -85,7 +86,7 @@ internal class LibInputKeyboardService
     [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
     static extern int close(int fd);
 
-    [DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("libc", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     static extern int poll(ref pollfd fds, uint nfds, int timeout);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate int OpenRestrictedCallback(string path, int flags, IntPtr user_data);
@@ -229,6 +230,9 @@ internal class LibInputKeyboardService
                     int result = poll(ref pfd, 1, 100);
                     if (result < 0)
                     {
+                        // A signal that interrupts the wait is no error: wait again.
+                        if (Marshal.GetLastPInvokeError() == EINTR)
+                            continue;
                         log.LogError("libInput: Poll error", null);
                         break;
                     }

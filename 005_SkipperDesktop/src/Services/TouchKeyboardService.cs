@@ -92,8 +92,7 @@ public class TouchKeyboardService
 
     public void HideKeyboard()
     {
-        // The target TextBox is always cleared, but its LostFocus handler stays attached until the
-        // next ShowKeyboard.
+        // The target TextBox is always cleared, together with its LostFocus handler.
         if (_keyboard != null && _rootLayout != null && _isVisible)
         {
             _rootLayout.Children.Remove(_keyboard);
@@ -101,6 +100,8 @@ public class TouchKeyboardService
             KeyboardVisibilityChanged?.Invoke(this, false);
         }
 
+        if (_currentTextBox is not null)
+            _currentTextBox.LostFocus -= currentTextBox_LostFocus;
         _currentTextBox = null;
     }
 
