@@ -724,7 +724,7 @@ internal abstract partial class MediaBackend<T> : IBackend, IMediaRecorderConsum
     {
         if (Renderer == null && IsRendererExplicit)
         {
-            Renderer = CreateRenderer(QueueBeginRenderOnRenderThread, QueueEndRenderOnRenderThread);
+            Renderer = DeferredCreateStandaloneRenderer();
         }
     }
 

@@ -36,9 +36,9 @@ internal class MediaFoundationPlayer : MediaBackendBase, IMediaPlayer, IComposit
 
     static MediaFoundationPlayer()
     {
-        // Media Foundation is started once per process, before any engine is created, and a
-        // startup failure is ignored here.
-        _ = MediaFactory.MFStartup(false).Failure;
+        // Media Foundation is started once per process, before any engine is created. A startup
+        // failure throws here, with its cause, rather than later from the engine.
+        MediaFactory.MFStartup(false).CheckError();
     }
 
     public MediaSource? Source
@@ -76,7 +76,7 @@ internal class MediaFoundationPlayer : MediaBackendBase, IMediaPlayer, IComposit
         set
         {
             _volume = value;
-            // While muted, only the stored volume changes, and the engine keeps its current level.
+            // While muted, only the stored volume changes; unmuting applies it to the engine.
             if (_isBackendMuted)
                 return;
             if (Status is < PlaybackState.Initialized or > PlaybackState.Finished)
@@ -99,7 +99,12 @@ internal class MediaFoundationPlayer : MediaBackendBase, IMediaPlayer, IComposit
                 return;
             }
             _isBackendMuted = value;
-            _dispatcher.Invoke(() => _mediaPlayer!.IsMuted = _isBackendMuted);
+            _dispatcher.Invoke(() =>
+            {
+                _mediaPlayer!.IsMuted = _isBackendMuted;
+                if (!_isBackendMuted)
+                    _mediaPlayer.Volume = _volume;
+            });
         }
     }
     public bool IsReady => _mediaPlayer?.IsReady ?? false;
@@ -126,7 +131,7 @@ internal class MediaFoundationPlayer : MediaBackendBase, IMediaPlayer, IComposit
         _surfaceFactory = SurfaceFactory.Create();
         // Multithread protection is enabled so the D3D11 device shared with the Media Foundation
         // engine can be used from the polling thread and the composition threads.
-        var multithread = _surfaceFactory.Device.QueryInterface<ID3D11Multithread>();
+        using var multithread = _surfaceFactory.Device.QueryInterface<ID3D11Multithread>();
         if (multithread != null)
         {
             multithread.GetMultithreadProtected();
@@ -309,14 +314,20 @@ internal class MediaFoundationPlayer : MediaBackendBase, IMediaPlayer, IComposit
                                 player.TransferVideoFrame(surface.Texture, _naturalVideoSize);
                                 surface.CopyToStaging();
                                 var mapped = surface.StagingSurface.Map(Vortice.DXGI.MapFlags.Read);
-                                if (frameBuffer.Bitmap is not null)
+                                try
                                 {
-                                    using (var locked = frameBuffer.Bitmap.Lock())
+                                    if (frameBuffer.Bitmap is not null)
                                     {
-                                        CopyFrame(mapped, locked);
+                                        using (var locked = frameBuffer.Bitmap.Lock())
+                                        {
+                                            CopyFrame(mapped, locked);
+                                        }
                                     }
                                 }
-                                staging.Unmap();
+                                finally
+                                {
+                                    staging.Unmap();
+                                }
                             }
                             break;
                         }
@@ -331,10 +342,12 @@ internal class MediaFoundationPlayer : MediaBackendBase, IMediaPlayer, IComposit
                                     frame.BeginWrite();
                                     var surface = frame.Surface;
                                     // The keyed mutex is acquired with key 0 before the engine
-                                    // writes into the shared texture. Releasing it is left to the
-                                    // frame consumer.
+                                    // writes into the shared texture, and released with key 1 for
+                                    // the frame consumer once the frame is written.
                                     surface.KeyedMutex?.AcquireSync(0, int.MaxValue);
                                     player.TransferVideoFrame(surface.Texture, _naturalVideoSize);
+                                    surface.KeyedMutex?.ReleaseSync(1);
+                                    frame.EndWrite();
                                 }
                             }
                             break;
@@ -380,19 +393,20 @@ internal class MediaFoundationPlayer : MediaBackendBase, IMediaPlayer, IComposit
                 }
             }
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Error(e.Message);
         }
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private unsafe void CopyFrame(Vortice.DataRectangle source, ILockedFramebuffer target)
     {
-        // The copy length comes from the target's stride and height, so the mapped source rows
-        // must have the same pitch. For example, 1920 px at 4 bytes per pixel gives 7680 bytes per
-        // row, and 7680 × 1080 = 8,294,400 bytes.
-        var length = target.RowBytes * target.Size.Height;
-        Buffer.MemoryCopy(source.DataPointer.ToPointer(), target.Address.ToPointer(), length, length);
+        // Row by row, since the mapped source pitch may be padded beyond the target's row. For
+        // example, 1920 px at 4 bytes per pixel gives 7680 bytes per row.
+        var length = Math.Min((int)source.Pitch, target.RowBytes);
+        for (int y = 0; y < target.Size.Height; y++)
+            Buffer.MemoryCopy((byte*)source.DataPointer + (long)y * source.Pitch, (byte*)target.Address + (long)y * target.RowBytes, target.RowBytes, length);
     }
 
     /// <summary>
@@ -571,8 +585,12 @@ internal class MediaFoundationPlayer : MediaBackendBase, IMediaPlayer, IComposit
             // stops touching the renderer before it is disposed.
             Status = PlaybackState.Stopped;
             _compositionChildVisual?.SendHandlerMessage(new HandlerMessage(HandlerCommand.Clear, null));
-            (_textureRenderer as IDisposable)?.Dispose();
-            _textureRenderer = null;
+            // The engine lock is the one RenderFrames holds, so no frame write is under way.
+            lock (_mediaPlayer!)
+            {
+                (_textureRenderer as IDisposable)?.Dispose();
+                _textureRenderer = null;
+            }
 
             await _dispatcher.InvokeAsync(_mediaPlayer!.Stop);
 
@@ -637,8 +655,9 @@ internal class MediaFoundationPlayer : MediaBackendBase, IMediaPlayer, IComposit
             Status = PlaybackState.Opening;
             Source = source;
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Error(e.Message);
         }
     }
 

@@ -418,12 +418,10 @@ internal sealed unsafe class AvFoundationDecoder : IDisposable
         _delegateQueue = DispatchQueue.Main;
         _videoOutput.SetDelegate(_pullDelegate, _delegateQueue);
 
-        var url = new NSUrl(uri.ToString());
+        // The escaped form, so a path with spaces still makes a valid URL.
+        var url = new NSUrl(uri.AbsoluteUri);
         _playerItem = new AVPlayerItem(url);
         _disposables.Add(_playerItem);
-
-        // Detach the delegate before attaching the output
-        _videoOutput.SetDelegate(null, null);
 
         _playerItem.AddOutput(_videoOutput);
         _player.ReplaceCurrentItemWithPlayerItem(_playerItem);

@@ -128,8 +128,9 @@ internal class D3DDevice : IDisposable
                 D3D11.D3D11CreateDevice(IntPtr.Zero, DriverType.Warp,
                     creationFlags, s_featureLevels, out device, out featureLevel, out context).CheckError();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new InvalidOperationException($"Cannot create a D3D11 device ({result}), nor a WARP one.", ex);
             }
         }
 

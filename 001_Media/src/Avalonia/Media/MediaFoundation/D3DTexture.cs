@@ -121,8 +121,8 @@ internal class D3DTexture : IDisposable
         
         using (var fb = result.Lock())
         {
-            // Copies RowBytes times height in one block, so the mapped row pitch must equal the
-            // bitmap RowBytes; 1920x1080 copies 7680 * 1080 = 8,294,400 bytes.
+            // Copies row by row, since the mapped row pitch may be padded beyond the bitmap's
+            // RowBytes; 1920x1080 copies 7680 bytes for each of 1080 rows.
             Copy(map, fb);    
         }
         
@@ -134,8 +134,9 @@ internal class D3DTexture : IDisposable
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static unsafe void Copy(DataRectangle source, ILockedFramebuffer dst)
     {
-        var size = dst.RowBytes * dst.Size.Height;
-        Buffer.MemoryCopy((void*)source.DataPointer, (void*)dst.Address, size, size);
+        var size = Math.Min((int)source.Pitch, dst.RowBytes);
+        for (int y = 0; y < dst.Size.Height; y++)
+            Buffer.MemoryCopy((byte*)source.DataPointer + (long)y * source.Pitch, (byte*)dst.Address + (long)y * dst.RowBytes, dst.RowBytes, size);
     }
 
     public uint Width { get; }

@@ -39,9 +39,9 @@ internal class MFCompositionBackend : CompositionBackend<MFMediaRenderer>
 
     static MFCompositionBackend()
     {
-        // Media Foundation is started once per process before any player is created; the result is
-        // discarded, so a startup failure only shows later when the engine is used.
-        _ = MediaFactory.MFStartup(false).Failure;
+        // Media Foundation is started once per process before any player is created; a startup
+        // failure throws here, with its cause, rather than later when the engine is used.
+        MediaFactory.MFStartup(false).CheckError();
     }
 
     private MFInteropMode InteropMode => _standaloneRenderer?.Mode ?? MFInteropMode.None;
@@ -117,8 +117,8 @@ internal class MFCompositionBackend : CompositionBackend<MFMediaRenderer>
         {
             _volume = value;
 
-            // While muted only the stored volume changes; it is applied to the player again when a
-            // new source is set.
+            // While muted only the stored volume changes; it is applied to the player again when it
+            // is unmuted or a new source is set.
             if (_isMuted)
                 return;
 
@@ -176,6 +176,8 @@ internal class MFCompositionBackend : CompositionBackend<MFMediaRenderer>
             RunOnRenderThread(() =>
             {
                 _mediaPlayer.IsMute = _isMuted;
+                if (!_isMuted)
+                    _mediaPlayer.Volume = _volume;
             });
         }
     }
@@ -448,17 +450,30 @@ internal class MFCompositionBackend : CompositionBackend<MFMediaRenderer>
                                 wrapper.Prepare();
                                 {
                                     var texture = wrapper.CurrentTexture;
-                                    // The keyed mutex is taken with key 0 so the media engine can
-                                    // draw into the shared D3D texture; an infinite-like timeout
-                                    // means this render pass waits for the other side to release
-                                    // it.
-                                    texture.Mutex?.AcquireSync(0, int.MaxValue);
                                     if (texture != null)
                                     {
+                                        // The keyed mutex is taken with key 0 so the media engine can
+                                        // draw into the shared D3D texture; an infinite-like timeout
+                                        // means this render pass waits for the other side to release
+                                        // it.
+                                        texture.Mutex?.AcquireSync(0, int.MaxValue);
                                         var surface = texture.Surface;
-                                        if (surface != null)
+                                        if (surface == null)
                                         {
-                                            player.Render(surface, _mediaSize);
+                                            // Nothing is drawn: key 0 lets the next pass take it.
+                                            texture.Mutex?.ReleaseSync(0);
+                                        }
+                                        else
+                                        {
+                                            try
+                                            {
+                                                player.Render(surface, _mediaSize);
+                                            }
+                                            catch
+                                            {
+                                                texture.Mutex?.ReleaseSync(0);
+                                                throw;
+                                            }
                                             // Releasing with key 1 hands the texture to the Vulkan
                                             // side, which acquires with key 1 below and gives it
                                             // back with key 0; changing either key breaks the
@@ -486,20 +501,26 @@ internal class MFCompositionBackend : CompositionBackend<MFMediaRenderer>
                     // guarded by the null check.
                     if (State == State.Paused)
                     {
-                        if (_pauseTimer == null)
+                        // Checked and created on the main thread, where the other pause timers are
+                        // made, so no second timer is started.
+                        InvokeOnMainThread(() =>
                         {
-                            _pauseTimer = DispatcherTimer.Run(() =>
+                            if (_pauseTimer == null)
                             {
-                                EnqueuePayload(new MFDrawPayload(HandlerCommand.Step));
-                                return State == State.Paused;
-                            }, TimeSpan.FromMilliseconds(PausedTimerInterval), DispatcherPriority.Background);
-                        }
+                                _pauseTimer = DispatcherTimer.Run(() =>
+                                {
+                                    EnqueuePayload(new MFDrawPayload(HandlerCommand.Step));
+                                    return State == State.Paused;
+                                }, TimeSpan.FromMilliseconds(PausedTimerInterval), DispatcherPriority.Background);
+                            }
+                        });
                     }
                 }
             }
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            RaiseError(e.Message);
         }
     }
 
@@ -781,8 +802,9 @@ internal class MFCompositionBackend : CompositionBackend<MFMediaRenderer>
                     SetSource(source);
                 });
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                RaiseError(e.Message);
             }
         }
     }

@@ -16,6 +16,7 @@ internal class BufferingSession : IDisposable
     private Timer? _completionTimer;
     private readonly DateTime _sessionStart;
     private bool _isLongBuffering = false;
+    private bool _isCompleted;
     private readonly Action<double> _updateCallback;
     private readonly Action _resetCallback;
     private readonly List<double> _progressUpdates = new List<double>();
@@ -34,7 +35,8 @@ internal class BufferingSession : IDisposable
             {
                 // LastOrDefault yields 0 when the list is empty, so having no updates still counts
                 // as unfinished.
-                if (_isLongBuffering || (_progressUpdates.LastOrDefault() >= 100)) return;
+                // A tick queued behind Complete finds the session completed and replays nothing.
+                if (_isCompleted || _isLongBuffering || (_progressUpdates.LastOrDefault() >= 100)) return;
                 if ((DateTime.UtcNow - _sessionStart).TotalSeconds < 0.5) return;
                 _isLongBuffering = true;
                 foreach (var progress in _progressUpdates)
@@ -62,6 +64,7 @@ internal class BufferingSession : IDisposable
         lock (_syncRoot)
         {
             var total = (DateTime.UtcNow - _sessionStart).TotalSeconds;
+            _isCompleted = true;
             _thresholdTimer.Dispose();
             // Nothing was shown yet, so skip the final 100 and reset directly.
             if (total < 0.5)

@@ -532,8 +532,9 @@ namespace Avalonia.Media.Vlc
                     if (inSource is UriSource uriSource)
                     {
                         // VlcInstance is never null since it is a non-nullable field for VlcMediaPlayer.
-                        // VlcMedia will dispose itself at finalize.
-                        newMedia = _vlcMediaPlayer!.VlcInstance.CreateMediaFromLocation(uriSource.Source.ToString());
+                        // VlcMedia will dispose itself at finalize. The MRL is the escaped form, as
+                        // for a file source below.
+                        newMedia = _vlcMediaPlayer!.VlcInstance.CreateMediaFromLocation(uriSource.Source.AbsoluteUri);
                     }
                     else if (inSource is StreamSource streamSource)
                     {
@@ -616,11 +617,6 @@ namespace Avalonia.Media.Vlc
 
             private void AttachMedia(VlcMedia media)
             {
-                // This API is slow and can return bad results for media that are not in the playlist or media library.
-                // (https://www.videolan.org/developers/vlc/doc/doxygen/html/group__libvlc__media.html)
-                // NOTE: In LibVLC4 this API is being renamed to `libvlc_media_parse_request`, and calls are changed from sync to async.
-                media.ParseWithOption(MediaParseOption.ParseNetwork, 0);
-
                 if (_vlcOptions is not null && _vlcOptions.Length > 0)
                 {
                     // The instance options are also applied to each media item.
@@ -645,6 +641,13 @@ namespace Avalonia.Media.Vlc
                     _prepareTcs = new TaskCompletionSource();
                 else 
                     _prepareTcs = null;
+
+                // Parsing starts only now that the handlers and the prepare wait exist, so a parse
+                // that finishes at once is not missed.
+                // This API is slow and can return bad results for media that are not in the playlist or media library.
+                // (https://www.videolan.org/developers/vlc/doc/doxygen/html/group__libvlc__media.html)
+                // NOTE: In LibVLC4 this API is being renamed to `libvlc_media_parse_request`, and calls are changed from sync to async.
+                media.ParseWithOption(MediaParseOption.ParseNetwork, 0);
             }
 
             private async Task RecreateStorageStreamMediaForReplayAsync(StorageFileSource storageFileSource)
@@ -980,8 +983,6 @@ namespace Avalonia.Media.Vlc
                         or Slot.Slot10
                         or Slot.Slot12)
                 {
-                    await ChangeStateAsync(Slot.Slot11);
-
                     try
                     {
                         if (_vlcMediaPlayer == null)
@@ -990,10 +991,14 @@ namespace Avalonia.Media.Vlc
                             return;
                         }
 
+                        // Playing or paused media is stopped before the state leaves those
+                        // states, since Stop acts only from them.
                         if (State is Slot.Slot7 or Slot.Slot8)
                         {
                             await DoStopAsync();
                         }
+
+                        await ChangeStateAsync(Slot.Slot11);
 
                         // Release always ends back in Slot.Slot3, the state reached after
                         // initialization, so a new source can be set.
@@ -1106,7 +1111,7 @@ namespace Avalonia.Media.Vlc
                 uint giveHeight = *height;
 
                 // Only the first video track is used. If no track is video, the previous context
-                // is kept; if there is none, the callback throws.
+                // is kept; if there is none, the proposed size makes one.
                 MediaTrack[] tracks = media?.GetTracks() ?? Array.Empty<MediaTrack>();
                 foreach (MediaTrack track in tracks)
                 {
@@ -1181,7 +1186,9 @@ namespace Avalonia.Media.Vlc
                 
                 if(_context is null)
                 {
-                    throw new Exception("VlcCompositionBackend was not able to initialize the video display context.");
+                    // The tracks of a network or stream source may not be known yet: the size VLC
+                    // proposed is used, rather than throwing on VLC's thread.
+                    _context = new VideoDisplayContext((int)giveWidth, (int)giveHeight, (int)giveWidth, (int)giveHeight, ChromaType.BGRA);
                 }
 
                 // The frame chain is created only once per source, because DoSetSourceAsync

@@ -11,7 +11,7 @@ internal class VlcCompositionMediaRenderer : MediaRenderer
 {
     private bool _running;
     private bool _isDisposed;
-    private FrameChain<WriteableBitmap, PixelSize>.FrameConsumer? _frameConsumer;
+    private DrawSurface<WriteableBitmap, PixelSize>.FrameConsumer? _frameConsumer;
     private Rect? _displaySize;
     private bool _clear;
     private readonly object _sync = new();
