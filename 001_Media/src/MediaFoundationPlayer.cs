@@ -225,8 +225,12 @@ internal class MediaFoundationPlayer : MediaBackendBase, IMediaPlayer, IComposit
                 {
                     _compositionChildVisual?
                         .SendHandlerMessage(new HandlerMessage(HandlerCommand.Clear, null));
-                    (_textureRenderer as IDisposable)?.Dispose();
-                    _textureRenderer = null;
+                    // Under the engine lock, like StopAsync, so no frame write is under way.
+                    lock ((object?)_mediaPlayer ?? this)
+                    {
+                        (_textureRenderer as IDisposable)?.Dispose();
+                        _textureRenderer = null;
+                    }
                     Status = PlaybackState.Finished;
                 });
                 break;
