@@ -115,11 +115,11 @@ public class SetTitleUnitsFromMetaAttribute : BindingChangedAttribute
     string _unitsName;
     bool _preferShort;
 
-    public SetTitleUnitsFromMetaAttribute(string TitleExpressionName, string UnitsExpressionName, bool PreferShortName = false)
+    public SetTitleUnitsFromMetaAttribute(string titleExpressionName, string unitsExpressionName, bool preferShortName = false)
     {
-        _titleName = TitleExpressionName;
-        _unitsName = UnitsExpressionName;
-        _preferShort = PreferShortName;
+        _titleName = titleExpressionName;
+        _unitsName = unitsExpressionName;
+        _preferShort = preferShortName;
     }
 
     public override BindingChangedCheckResult Check(BindingChangedContext context)

@@ -171,7 +171,7 @@ namespace Skipper.Core
                             if (i == span.Length - 1) 
                                 len = len + 1;
                             // process key=value
-                            dictionary.Add(key, ClearValue(span.Slice(lastSplit+1, len)).ToString());
+                            dictionary.Add(key, ClearValue(span.Slice(lastSplit+1, len)));
                             
                         }
                         lastSplit = i;

@@ -87,10 +87,10 @@ public interface ISignalKService
     Task<ActionResponse> SendPluginPutRequest<T>(string relativeUri, T value);
     Task<ActionResponse> SendPluginRequest<T>(HttpMethod method, string relativeUri, T value);
     /// <summary>
-    /// samplingInterval sets the spacing of the returned points; agregation is optional and null
+    /// samplingInterval sets the spacing of the returned points; aggregation is optional and null
     /// when not given.
     /// </summary>
-    Task<ActionResponse<List<HistoryPoint<T>>>> GetHistoryForPath<T>(string path, DateTime fromDate, DateTime toDate, TimeSpan samplingInterval, string? agregation = null);
+    Task<ActionResponse<List<HistoryPoint<T>>>> GetHistoryForPath<T>(string path, DateTime fromDate, DateTime toDate, TimeSpan samplingInterval, string? aggregation = null);
     /// <summary>
     /// Returns a bool, so the caller must check whether the connected state was actually reached.
     /// </summary>
@@ -99,7 +99,7 @@ public interface ISignalKService
     /// <summary>
     /// Generic over two value types; the paths array is read alongside T1 and T2.
     /// </summary>
-    Task<ActionResponse<List<HistoryPoint<T1, T2>>>> GetHistoryForPaths<T1, T2>(string[] paths, DateTime fromDate, DateTime toDate, TimeSpan samplingInterval, string? agregation = null);
+    Task<ActionResponse<List<HistoryPoint<T1, T2>>>> GetHistoryForPaths<T1, T2>(string[] paths, DateTime fromDate, DateTime toDate, TimeSpan samplingInterval, string? aggregation = null);
     Task<ActionResponse<IEnumerable<BoatRoute>>> GetRoutes();
     Task<Result> UpdateRoute(BoatRoute route);
     Task<Result> DeleteRouteAsync(BoatRoute selectedRoute);

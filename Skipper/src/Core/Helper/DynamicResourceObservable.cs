@@ -46,8 +46,8 @@ namespace Skipper.Core.Helper
 
         private void SendResourceUpdate()
         {
-            var them = GetThemeResource(resourceKey);
-            _observer!.OnNext(them);
+            var resource = GetThemeResource(resourceKey);
+            _observer!.OnNext(resource);
         }
 
         public IDisposable Subscribe(IObserver<object?> observer)

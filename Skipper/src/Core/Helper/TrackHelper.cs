@@ -12,7 +12,7 @@ public static class TrackHelper
 {
     public struct TrackSeparationOptions
     {
-        public double DistanceMetersMimimum { get; set; }
+        public double DistanceMetersMinimum { get; set; }
         public double DistanceMetersMaximum { get; set; }
 
         public TimeSpan TimeThreshold { get; set; }
@@ -25,7 +25,7 @@ public static class TrackHelper
         /// </summary>
         public static readonly TrackSeparationOptions Default = new()
         {
-            DistanceMetersMimimum = 5, 
+            DistanceMetersMinimum = 5, 
             DistanceMetersMaximum = 500,
             TimeThreshold = TimeSpan.FromMinutes(5),
             MinSpeed = 1.5
@@ -38,13 +38,7 @@ public static class TrackHelper
         NauticalMiles
     }
 
-    /// <summary>
-    /// HaversineDistance and PerpendicularDistance use this constant, and GetDistance uses the
-    /// field below. Both must hold the same value for the two distance paths to agree.
-    /// </summary>
     private const double EarthRadiusMeters = 6371000.0; // Radius of the Earth in meters
-
-    private static double EarthRadiusInMeters = 6371000.0;
 
     /// <summary>
     /// Separates the given list of positions into tracks on a background thread.
@@ -114,14 +108,14 @@ public static class TrackHelper
             double speed = distance / timeDifference.TotalSeconds;
 
             // Check for possible restart condition
-            if (timeSinceLastActivity > options.Value.TimeThreshold && (distance <= options.Value.DistanceMetersMimimum || distance >= options.Value.DistanceMetersMaximum))
+            if (timeSinceLastActivity > options.Value.TimeThreshold && (distance <= options.Value.DistanceMetersMinimum || distance >= options.Value.DistanceMetersMaximum))
             {
                 possibleRestart = true;
                 // If we are in possibleRestart mode and the boat moves significantly, we finalize the track
                 if (possibleRestart && currentTrack.Positions.Count >= 2)
                 {
                     // Reached only after more than TimeThreshold without movement, together with a
-                    // jump of at most DistanceMetersMimimum or at least DistanceMetersMaximum.
+                    // jump of at most DistanceMetersMinimum or at least DistanceMetersMaximum.
                     // With the defaults, 6 minutes idle and a 600 m jump qualifies.
                     currentTrack.FinishedDate = previousPoint.Time;
                     AddNewTrack(currentPoint);
@@ -151,7 +145,7 @@ public static class TrackHelper
 
             // Values is appended together with Positions, so each speed stays at the same index as
             // its position.
-            currentTrack.Positions.Add((PositionWithTime)currentPoint);
+            currentTrack.Positions.Add(currentPoint);
             currentTrack.Values.Add(currentPoint.Speed);
         }
 
@@ -195,7 +189,7 @@ public static class TrackHelper
     public static double GetDistance(double originLatitude, double originLongitude, double destinationLatitude, double destinationLongitude, int decimalPlaces = 1) {
 
             return Math.Round(
-                    EarthRadiusInMeters * 2 * Math.Asin(Math.Min(1,
+                    EarthRadiusMeters * 2 * Math.Asin(Math.Min(1,
                         Math.Sqrt(
                             ((Math.Pow(Math.Sin(DiffRadian(originLatitude, destinationLatitude) / 2.0), 2.0))
                              + (Math.Cos(ToRadian(originLatitude)) * Math.Cos(ToRadian(destinationLatitude))

@@ -284,6 +284,6 @@ namespace Skipper.Core.Models
                 AllowBinding = true,
                 Value = bindingDescription.Path,
             };
-    }
+        }
     }
 }

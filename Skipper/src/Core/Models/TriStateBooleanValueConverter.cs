@@ -24,7 +24,7 @@ namespace Skipper.Core.Models
             }
 
             if(value is bool)
-                return (bool)value;
+                return value;
             
             if(bool.TryParse(value.ToString(), out var result))
                 return result;
@@ -46,14 +46,8 @@ namespace Skipper.Core.Models
             if (targetType == typeof(string))
                 return value.ToString();
 
-            if(value is bool)
-            {
-                var result = (bool)value;
-                return result;
-            }
-
-            if(value is string)
-                return (string)value;
+            if(value is bool || value is string)
+                return value;
 
             return false.ToString();
             

@@ -36,7 +36,7 @@ public class ActionDefinitionArgumentDescriptor : ArgumentDescriptor
             Name = this.Name,
             Description = this.Description,
             ActionDefinition = argument is Text t ? t.Value : string.Empty
-        }; ;
+        };
     }
 
      /// <summary>

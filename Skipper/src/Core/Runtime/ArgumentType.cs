@@ -40,7 +40,7 @@ public enum ArgumentType
     /// <summary>
     /// Path or material icon
     /// </summary>
-    Icon = 16 | 32,
+    Icon = Range | Color,
 
     /// <summary>
     /// Not included in Any, so an action argument must be requested explicitly.
@@ -50,7 +50,7 @@ public enum ArgumentType
     /// <summary>
     /// Indicate possible text, numbers, bindings, ranges and colors.
     /// </summary>
-    Any = 1 | 2 | 4 | 16 | 32,
+    Any = Text | Number | Binding | Range | Color,
     /// <summary>
     /// Any is 1|2|4|16|32 = 55, and removing Binding (4) gives 51. Icon is 16|32 = 48, so a HasFlag
     /// check for Range or Color is also true for Icon. Keyword (8) and ActionDefinition (64) are in

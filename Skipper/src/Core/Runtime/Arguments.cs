@@ -195,7 +195,7 @@ namespace Skipper.Core.Runtime
         {
             // Minimum and Maximum are init-only and raise no change notification, so Create must
             // copy them into each new instance. Only Value notifies an editor bound to it.
-            base.ArgumentType = ArgumentType.Number;
+            ArgumentType = ArgumentType.Number;
         }
 
         /// <summary>
@@ -224,7 +224,7 @@ namespace Skipper.Core.Runtime
             {
                 return new NumberArgumentDescriptor
                 {
-                    Name = base.Name,
+                    Name = Name,
                     Description = Description,
                     Minimum = Minimum,
                     Maximum = Maximum,
@@ -235,7 +235,7 @@ namespace Skipper.Core.Runtime
             {
                 return new NumberArgumentDescriptor
                    {
-                    Name = base.Name,
+                    Name = Name,
                     Description = Description,
                     Minimum = Minimum,
                     Maximum = Maximum,
@@ -266,7 +266,7 @@ namespace Skipper.Core.Runtime
         /// </summary>
         public TextArgumentDescriptor()
         {
-            base.ArgumentType = ArgumentType.Text;
+            ArgumentType = ArgumentType.Text;
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace Skipper.Core.Runtime
             {
                 return new TextArgumentDescriptor()
                 {
-                    Name = base.Name,
+                    Name = Name,
                     Description = Description,
                     Text = t.Value,
                     AllowDropDown = true
@@ -299,7 +299,7 @@ namespace Skipper.Core.Runtime
             {
                 return new TextArgumentDescriptor()
                 {
-                    Name = base.Name,
+                    Name = Name,
                     Description = Description,
                     Text = string.Empty,
                     AllowDropDown = true
@@ -328,7 +328,7 @@ namespace Skipper.Core.Runtime
         /// </summary>
         public RangeArgumentDescriptor()
         {
-            base.ArgumentType = ArgumentType.Range;
+            ArgumentType = ArgumentType.Range;
         }
 
         /// <summary>
@@ -351,7 +351,7 @@ namespace Skipper.Core.Runtime
             {
                 return new RangeArgumentDescriptor()
                 {
-                    Name = base.Name,
+                    Name = Name,
                     Description = Description,
                     Minimum = r.Minimum,
                     Maximum = r.Maximum
@@ -361,7 +361,7 @@ namespace Skipper.Core.Runtime
             {
                 return new RangeArgumentDescriptor()
                 {
-                    Name = base.Name,
+                    Name = Name,
                     Description = Description,
                     Minimum = 0,
                     Maximum = 100
@@ -391,7 +391,7 @@ namespace Skipper.Core.Runtime
         /// </summary>
         public KeywordArgumentDescriptor()
         {
-            base.ArgumentType = ArgumentType.Keyword;
+            ArgumentType = ArgumentType.Keyword;
         }
 
         /// <summary>
@@ -419,7 +419,7 @@ namespace Skipper.Core.Runtime
             {
                 return new KeywordArgumentDescriptor()
                 {
-                    Name = base.Name,
+                    Name = Name,
                     Description = Description,
                     Keyword = k.Name,
                     OptionsFromRuntime= OptionsFromRuntime,
@@ -461,7 +461,7 @@ namespace Skipper.Core.Runtime
         /// </summary>
         public BindingArgumentDescriptor()
         {
-            base.ArgumentType = ArgumentType.Binding;
+            ArgumentType = ArgumentType.Binding;
         }
 
         /// <summary>
@@ -520,7 +520,7 @@ namespace Skipper.Core.Runtime
         {
             // Holds one concrete descriptor chosen at edit time. Argument stays null and
             // IsArgumentSelected false until one is chosen.
-            base.ArgumentType = ArgumentType.Any;
+            ArgumentType = ArgumentType.Any;
         }
 
         /// <summary>

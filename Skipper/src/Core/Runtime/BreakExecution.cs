@@ -31,8 +31,6 @@ public class BreakExecution: Execution
     /// </summary>
     public static Execution? FromInstruction(Instruction instruction, ExecutionContext context)
     {
-         return new BreakExecution()
-         {
-         };
+         return new BreakExecution();
     }
 }

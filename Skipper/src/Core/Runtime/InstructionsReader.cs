@@ -58,19 +58,19 @@ public partial class InstructionsReader
 
         Span<char> content = instructions[index..];
 
-        int instructionStartEnd = content.IndexOf('(');
+        int argumentsStart = content.IndexOf('(');
 
-        int instructionStart = content.IndexOf(')');
+        int argumentsEnd = content.IndexOf(')');
 
 
 
-        string name = new string(content[0..instructionStartEnd]);
+        string name = new string(content[0..argumentsStart]);
 
-        Instruction c = new Instruction() { Name = name };
+        Instruction instruction = new Instruction() { Name = name };
         
         try
         {
-            c.Arguments = ReadArguments(content[(instructionStartEnd+1)..instructionStart]);
+            instruction.Arguments = ReadArguments(content[(argumentsStart+1)..argumentsEnd]);
         }
         catch(Exception ex)
         {
@@ -81,8 +81,8 @@ public partial class InstructionsReader
 
         
         // Moves past the closing parenthesis, so the caller continues at the next character.
-        index += instructionStart + 1;
-        return c;
+        index += argumentsEnd + 1;
+        return instruction;
 
     }
 
@@ -111,15 +111,15 @@ public partial class InstructionsReader
     /// </summary>
     private int GetStringLength(Span<char> argument, int index)
     {
-        var backslash = ' ';
+        var previous = ' ';
         for (int i = index; i < argument.Length; i++)
         {
             var c = argument[i];
-            if (c == stringLiteral && backslash != stringLiteral && (i + 1 == argument.Length || argument[i + 1] != stringLiteral))
+            if (c == stringLiteral && previous != stringLiteral && (i + 1 == argument.Length || argument[i + 1] != stringLiteral))
                 return i - index;
 
             // The second quote of a pair escapes nothing after it.
-            backslash = c == stringLiteral && backslash == stringLiteral ? ' ' : c;
+            previous = c == stringLiteral && previous == stringLiteral ? ' ' : c;
         }
         return argument.Length - index;
     }
@@ -196,10 +196,9 @@ public partial class InstructionsReader
                         int numberEnd=FindNext(' ', arguments, i, false);
                         // The slice includes the trailing space; Float number styles allow
                         // surrounding whitespace. Text that does not parse adds nothing.
-                        string vl = new string(numberEnd!=-1 ?arguments.Slice(i, numberEnd-i+1): arguments.Slice(i));
+                        string number = new string(numberEnd!=-1 ?arguments.Slice(i, numberEnd-i+1): arguments.Slice(i));
 
-                        if (Double.TryParse(vl
-                      , System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double val))
+                        if (Double.TryParse(number, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double val))
                             list.Add(new Number() { Value = val });
                         
                         i = numberEnd  != -1 ? numberEnd : arguments.Length;
@@ -207,10 +206,10 @@ public partial class InstructionsReader
                     }
 
 
-                    int sentenceEnd=FindNext(' ', arguments, i, true);
-                    list.Add(new Keyword() { Name = new string(arguments.Slice(i, sentenceEnd - i)) });
+                    int keywordEnd=FindNext(' ', arguments, i, true);
+                    list.Add(new Keyword() { Name = new string(arguments.Slice(i, keywordEnd - i)) });
                     
-                    i = sentenceEnd;
+                    i = keywordEnd;
 
                     break;
             }

@@ -1,5 +1,3 @@
-using Microsoft.VisualBasic;
-
 namespace Skipper.Core.Runtime;
 
 /// <summary>
@@ -69,10 +67,10 @@ public sealed class ValueArgumentDescriptor:ArgumentDescriptor
     {
         if (argument is not null)
         {
-            var value= new ValueArgumentDescriptor(){ Name = this.Name, Description = this.Description,IsArgumentSelected=true };
-                     // Unlike UpdateArgument, Range is accepted here, so a range read from script
-                     // text can be shown even though the user cannot pick it.
-                     value.Argument = argument switch
+            var value = new ValueArgumentDescriptor() { Name = this.Name, Description = this.Description, IsArgumentSelected = true };
+            // Unlike UpdateArgument, Range is accepted here, so a range read from script
+            // text can be shown even though the user cannot pick it.
+            value.Argument = argument switch
             {
                 Text t => new TextArgumentDescriptor() { Name = this.Name, Description = this.Description, Text = t.Value },
                 Number n => new NumberArgumentDescriptor() { Name = this.Name, Description = this.Description, Value =n.Value},
@@ -81,12 +79,9 @@ public sealed class ValueArgumentDescriptor:ArgumentDescriptor
                 Icon i=> new IconArgumentDescriptor() { Name = this.Name, Description = this.Description, IconPath =  i.Value },
                 _=>throw new ArgumentException(argument.GetType().Name)
             };
-return value;
-
+            return value;
         }
         return new ValueArgumentDescriptor() { Name = this.Name, Description = this.Description };
-
-        
     }
 
     /// <summary>
@@ -95,7 +90,6 @@ return value;
     /// </summary>
     public override string? ToString()
     {
-        return
-Argument?.ToString();
+        return Argument?.ToString();
     }
 }

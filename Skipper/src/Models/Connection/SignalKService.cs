@@ -274,9 +274,9 @@ public class SignalKService : ISignalKService
     public void RemoveNotificationSubscription(NotificationSubscription notificationSubscription) => throw new NotSupportedException(nameof(RemoveNotificationSubscription));
     public Task<ActionResponse> SendPluginPutRequest<T>(string relativeUri, T value) => throw new NotSupportedException(nameof(SendPluginPutRequest));
     public Task<ActionResponse> SendPluginRequest<T>(HttpMethod method, string relativeUri, T value) => throw new NotSupportedException(nameof(SendPluginRequest));
-    public Task<ActionResponse<List<HistoryPoint<T>>>> GetHistoryForPath<T>(string path, DateTime fromDate, DateTime toDate, TimeSpan samplingInterval, string? agregation = null) => throw new NotSupportedException(nameof(GetHistoryForPath));
+    public Task<ActionResponse<List<HistoryPoint<T>>>> GetHistoryForPath<T>(string path, DateTime fromDate, DateTime toDate, TimeSpan samplingInterval, string? aggregation = null) => throw new NotSupportedException(nameof(GetHistoryForPath));
     public Task<ActionResponse> AcknowledgeNotification(string path) => throw new NotSupportedException(nameof(AcknowledgeNotification));
-    public Task<ActionResponse<List<HistoryPoint<T1, T2>>>> GetHistoryForPaths<T1, T2>(string[] paths, DateTime fromDate, DateTime toDate, TimeSpan samplingInterval, string? agregation = null) => throw new NotSupportedException(nameof(GetHistoryForPaths));
+    public Task<ActionResponse<List<HistoryPoint<T1, T2>>>> GetHistoryForPaths<T1, T2>(string[] paths, DateTime fromDate, DateTime toDate, TimeSpan samplingInterval, string? aggregation = null) => throw new NotSupportedException(nameof(GetHistoryForPaths));
     public Task<ActionResponse<IEnumerable<BoatRoute>>> GetRoutes() => throw new NotSupportedException(nameof(GetRoutes));
     public Task<Result> UpdateRoute(BoatRoute route) => throw new NotSupportedException(nameof(UpdateRoute));
     public Task<Result> DeleteRouteAsync(BoatRoute selectedRoute) => throw new NotSupportedException(nameof(DeleteRouteAsync));
