@@ -32,7 +32,7 @@ public interface ISignalKService
     /// Each Add should be paired with a Remove using the same path and binding.
     /// </summary>
     void Add(string path, SKBinding binding, SKConverterDescriptor? converter = null);
-    void Remove(string path, SKBinding sKBinding);
+    void Remove(string path, SKBinding binding);
     ZonesBindableObject GetZonesBindable(string path);
     void Connect();
     /// <summary>

@@ -69,7 +69,7 @@ namespace Skipper.Interfaces
         /// <summary>
         /// The optional task lets a caller pass a task along with the modal; it may be null.
         /// </summary>
-        Task<bool> ShowModal(Modal modal, Task<bool>? modalCompetitionTask);
+        Task<bool> ShowModal(Modal modal, Task<bool>? modalCompletionTask);
         IControlEditor GetCurrentControlEditor();
         /// <summary>
         /// Two overloads: one for work returning bool, one for work returning Result. message is

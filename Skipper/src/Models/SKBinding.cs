@@ -57,9 +57,9 @@ namespace Skipper.Models
         {
             TargetType = targetType;
             Source = source; // it is useful to allow this for testing (testing/SkipperDataSource.CS)
-            var ss = Locator.Current.GetService<ISignalKService>();
+            var signalKService = Locator.Current.GetService<ISignalKService>();
 
-            if (ss != null)
+            if (signalKService != null)
             {
                 Path = path;
                 Units = unit;
@@ -67,13 +67,13 @@ namespace Skipper.Models
                 // null.
                 FormatOptions = options ?? new FormatOptions();
                 ConverterArgument = converterArgument;
-                ss.Add(path, this, new SKConverterDescriptor { Unit = unit, Type = converterType, Argument = converterArgument });
+                signalKService.Add(path, this, new SKConverterDescriptor { Unit = unit, Type = converterType, Argument = converterArgument });
             }
             else if (!string.IsNullOrEmpty(options?.NumberFormat))
             {
                 // Evaluation of the converter and number format is done when calling Add (see above), as far as 
                 // the client is available. Client does not exit for test purposes, so we simply try the number format here.
-                Value = ((double)0).ToString(options.NumberFormat, System.Globalization.CultureInfo.CurrentCulture);
+                Value = 0.0.ToString(options.NumberFormat, System.Globalization.CultureInfo.CurrentCulture);
             }
         }
 

@@ -29,11 +29,11 @@ namespace Skipper.Models
 
     public abstract class ValueProducer<T> : IObservable<T>
     {
-        private readonly List<ObserverProducer<T>> Observers = new List<ObserverProducer<T>>();
+        private readonly List<ObserverProducer<T>> _observers = new List<ObserverProducer<T>>();
 
         public T Value { get; protected set; }
 
-        protected int ObserverCount => Observers.Count;
+        protected int ObserverCount => _observers.Count;
 
         /// <summary>
         /// The list is copied under the lock, so observers may subscribe or dispose while
@@ -43,9 +43,9 @@ namespace Skipper.Models
         {
             Value = newValue;
             List<ObserverProducer<T>> observers;
-            lock (Observers)
+            lock (_observers)
             {
-                observers = Observers.ToList();
+                observers = _observers.ToList();
             }
             foreach (var observer in observers)
             {
@@ -63,18 +63,18 @@ namespace Skipper.Models
                 Producer = new WeakReference<ValueProducer<T>>(this),
                 Observer = observer
             };
-            lock (Observers)
+            lock (_observers)
             {
-                Observers.Add(observerProducer);
+                _observers.Add(observerProducer);
             }
             return observerProducer;
         }
 
         internal void Remove(ObserverProducer<T> observerProducer)
         {
-            lock (Observers)
+            lock (_observers)
             {
-                Observers.Remove(observerProducer);
+                _observers.Remove(observerProducer);
             }
         }
     }

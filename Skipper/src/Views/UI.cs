@@ -48,10 +48,10 @@ public class UI : IUI
     /// Shows the modal by its StartupLocation until its task ends or OpenHome closes all modals,
     /// then removes it; returns the value its Close gave (false when closed from outside).
     /// </summary>
-    public async Task<bool> ShowModal(Modal modal, Task<bool>? modalCompetitionTask)
+    public async Task<bool> ShowModal(Modal modal, Task<bool>? modalCompletionTask)
     {
         if (!Dispatcher.UIThread.CheckAccess())
-            return await Dispatcher.UIThread.InvokeAsync(() => ShowModal(modal, modalCompetitionTask));
+            return await Dispatcher.UIThread.InvokeAsync(() => ShowModal(modal, modalCompletionTask));
 
         var layer = MainView.Instance.Modals;
         var host = new Border
@@ -73,7 +73,7 @@ public class UI : IUI
         modal.OnAppearing();
         try
         {
-            return await await Task.WhenAny(modalCompetitionTask ?? closed.Task, closed.Task);
+            return await await Task.WhenAny(modalCompletionTask ?? closed.Task, closed.Task);
         }
         finally
         {

@@ -152,11 +152,11 @@ public class SignalKService : ISignalKService
     /// <summary>
     /// Removing the last binding of a path unsubscribes it.
     /// </summary>
-    public void Remove(string path, SKBinding sKBinding)
+    public void Remove(string path, SKBinding binding)
     {
         lock (_bindings)
         {
-            if (!_bindings.TryGetValue(path, out var list) || !list.Remove(sKBinding) || list.Count > 0)
+            if (!_bindings.TryGetValue(path, out var list) || !list.Remove(binding) || list.Count > 0)
                 return;
             _bindings.Remove(path);
         }
