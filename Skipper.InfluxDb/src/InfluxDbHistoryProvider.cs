@@ -41,10 +41,10 @@ public class InfluxDbHistoryProvider : IHistoryDataProvider
 
     public TimeSpan RefreshInterval { get; private set; }
 
-    private CancellationTokenSource _readerCancellationToken;
+    private CancellationTokenSource _readerCancellation;
 
 
-    public bool IsPoolingFromSource => true;
+    public bool IsPollingFromSource => true;
     /// <summary>
     /// Returns false and leaves every setting untouched when the binding text does not parse;
     /// IsConfigured only turns true after all fields are set.
@@ -108,10 +108,10 @@ public class InfluxDbHistoryProvider : IHistoryDataProvider
             };
         }
 
-        if (_readerCancellationToken == null)
+        if (_readerCancellation == null)
         {
-            _readerCancellationToken = new CancellationTokenSource();
-            await RunReader(_readerCancellationToken.Token);
+            _readerCancellation = new CancellationTokenSource();
+            await RunReader(_readerCancellation.Token);
         }
     }
 
@@ -182,7 +182,7 @@ public class InfluxDbHistoryProvider : IHistoryDataProvider
     {
         // Cancel is guarded so detaching never throws; clearing the field lets a later attach
         // start a fresh reader.
-        try { _readerCancellationToken?.Cancel(); } catch { }
-        _readerCancellationToken = null;
+        try { _readerCancellation?.Cancel(); } catch { }
+        _readerCancellation = null;
     }
 }

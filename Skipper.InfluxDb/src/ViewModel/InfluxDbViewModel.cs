@@ -181,14 +181,14 @@ namespace Skipper.InfluxDb.ViewModel
         /// </summary>
         internal async Task<Result> LoadInfluxFromSignalKAsync()
         {
-            Result ret = null;
+            Result result = null;
             var log = Locator.Current.GetService<ILog>();
-            var sk = Locator.Current.GetService<ISignalKService>();
+            var signalKService = Locator.Current.GetService<ISignalKService>();
 
             try
             {
-                var serverData = await sk.GetServerData("/skServer/plugins");
-                string ip = new System.Uri(sk.GetServerUri()).Host;
+                var serverData = await signalKService.GetServerData("/skServer/plugins");
+                string serverHost = new System.Uri(signalKService.GetServerUri()).Host;
 
                 log.LogInformation("Loaded plugin configuration JSON from Signal K, parsing...");
                 // A response that is not a JSON array is treated like an empty list and ends in
@@ -204,14 +204,14 @@ namespace Skipper.InfluxDb.ViewModel
                             continue;
                         }
 
-                        var idObj = plugin["id"]?.Value<string>();
+                        var pluginId = plugin["id"]?.Value<string>();
                         // A missing "data" or "enabled" value counts as disabled.
                         bool enabled = plugin["data"]?["enabled"]?.Value<bool>() ?? false;
                         var config = plugin["data"]?["configuration"] as JObject;
 
                         // The loop stops at the first match, so the order of the plugin list
                         // decides which one wins when both versions are enabled.
-                        if (idObj == "signalk-to-influxdb" && enabled && config is not null)
+                        if (pluginId == "signalk-to-influxdb" && enabled && config is not null)
                         {
                             string protocol = config["protocol"]?.Value<string>();
                             string host = config["host"]?.Value<string>();
@@ -221,7 +221,7 @@ namespace Skipper.InfluxDb.ViewModel
                             // server's host.
                             if (host == "localhost" || host == "127.0.0.1")
                             {
-                                host = ip;
+                                host = serverHost;
                             }
 
                             // Switching tabs here also decides the version that Save writes, since
@@ -233,16 +233,15 @@ namespace Skipper.InfluxDb.ViewModel
                             ObjectName = config["database"]?.Value<string>();
                             Login = config["username"]?.Value<string>();
                             Password = config["password"]?.Value<string>();
-                            string username = config["username"]?.Value<string>();
                             // Authorization is switched on only when a username is present; the
                             // password alone does not decide it.
-                            IsAuthorizationRequired = !string.IsNullOrEmpty(username);
+                            IsAuthorizationRequired = !string.IsNullOrEmpty(Login);
 
-                            ret = Result.Ok();
+                            result = Result.Ok();
                             log.LogInformation("Loaded InfluxDB v1 configuration from Signal K!");
                             break;
                         }
-                        else if (idObj == "signalk-to-influxdb2" && enabled && config is not null)
+                        else if (pluginId == "signalk-to-influxdb2" && enabled && config is not null)
                         {
                             // Only the first entry of "influxes" is used; an empty or missing list
                             // means this plugin does not match and the search carries on.
@@ -255,7 +254,7 @@ namespace Skipper.InfluxDb.ViewModel
                                 {
                                     if (parsedUri.Host == "localhost" || parsedUri.Host == "127.0.0.1")
                                     {
-                                        url = $"{parsedUri.Scheme}://{ip}:{parsedUri.Port}{parsedUri.PathAndQuery}";
+                                        url = $"{parsedUri.Scheme}://{serverHost}:{parsedUri.Port}{parsedUri.PathAndQuery}";
                                     }
                                 }
                                 // Fields that belong to the other version (login, password and so
@@ -268,25 +267,25 @@ namespace Skipper.InfluxDb.ViewModel
                                 Token = influx["token"]?.Value<string>();
 
                                 log.LogInformation("Loaded InfluxDB v2 configuration from Signal K!");
-                                ret = Result.Ok();
+                                result = Result.Ok();
                                 break;
                             }
                         }
                     }
                 }
 
-                if (ret == null)
+                if (result == null)
                 {
-                    ret = Result.Error("No InfluxDB configuration found in Signal K!");
+                    result = Result.Error("No InfluxDB configuration found in Signal K!");
                 }
             }
             catch (System.Exception ex)
             {
                 log.LogError("Unable to read InfluxDB configuration from SignalK", ex);
-                ret = Result.Error(ex);
+                result = Result.Error(ex);
             }
 
-            return ret;
+            return result;
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ public interface IHistoryDataProvider : IDisposable
     TimeSpan RefreshInterval { get; }
 
     bool IsConfigured { get; }
-    bool IsPoolingFromSource { get; }
+    bool IsPollingFromSource { get; }
 
     Task<bool> Configure(HistoryDataSet dataSet);
     Task<HistoryData> GetHistoryData();
