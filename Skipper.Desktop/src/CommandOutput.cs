@@ -12,7 +12,7 @@ public partial class CommandOutput : ModalWithHeaderTimes
 {
     public CommandOutput()
     {
-        InitializeComponent ();
+        InitializeComponent();
     }
 
     public CommandOutput ShowFullScreen()
@@ -24,7 +24,7 @@ public partial class CommandOutput : ModalWithHeaderTimes
     public void AppendText(string text)
     {
         // Runs on the UI thread; the calling thread waits until the text is appended.
-        Dispatcher.UIThread.Invoke (() =>
+        Dispatcher.UIThread.Invoke(() =>
         {
             TextOutput.Text += text;
             // Putting the caret at the end keeps the newest output scrolled into view.

@@ -5,7 +5,7 @@ namespace Skipper.Desktop;
 
 public partial class SystemSetupModal : ModalWithHeaderTimes
 {
-    public SystemSetupModal() : base()
+    public SystemSetupModal()
     {
         InitializeComponent();
         Title = "System Information";

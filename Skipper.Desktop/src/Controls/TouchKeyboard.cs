@@ -19,7 +19,7 @@ public partial class TouchKeyboard : UserControl
     /// Parsed once per process and shared by every keyboard. Any failure is logged and leaves the
     /// dictionary empty, so no layout is found later and no keys are built.
     /// </summary>
-    private static Lazy<Dictionary<TextInputContentType, KeyboardLayout>> _keyboardLayouts = new(() =>
+    private static Lazy<Dictionary<TextInputContentType, KeyboardLayout>> s_keyboardLayouts = new(() =>
     {
         var result = new Dictionary<TextInputContentType, KeyboardLayout>();
         try
@@ -123,7 +123,6 @@ public partial class TouchKeyboard : UserControl
             // BringIntoView runs 500 ms after the new layout is built. Because the method is async
             // void, the caller is not held up by the wait.
             await Task.Delay(500);
-            var scrollViewer = textBox.FindAncestorOfType<ScrollViewer>();
             textBox.BringIntoView();
         }
     }
@@ -132,9 +131,9 @@ public partial class TouchKeyboard : UserControl
     {
         // Falls back to the Normal layout. If that is missing too, _layout ends up null and
         // BuildKeyboard draws nothing.
-        if (!_keyboardLayouts.Value.TryGetValue(kind, out _layout))
+        if (!s_keyboardLayouts.Value.TryGetValue(kind, out _layout))
         {
-            if (!_keyboardLayouts.Value.TryGetValue(TextInputContentType.Normal, out _layout))
+            if (!s_keyboardLayouts.Value.TryGetValue(TextInputContentType.Normal, out _layout))
             {
                 Locator.Current.GetService<ILog>().LogWarning($"Unable to find keyboard for kind {kind}!");
             }

@@ -188,8 +188,8 @@ internal class LibInputKeyboardService
 
             // Each failure path releases only what was created before it, in reverse order: first
             // libinput, then udev.
-            IntPtr li = libinput_udev_create_context(ref interfaceStruct, IntPtr.Zero, udev);
-            if (li == IntPtr.Zero)
+            IntPtr libinput = libinput_udev_create_context(ref interfaceStruct, IntPtr.Zero, udev);
+            if (libinput == IntPtr.Zero)
             {
                 log.LogError("Failed to create libinput context", null);
                 udev_unref(udev);
@@ -198,24 +198,24 @@ internal class LibInputKeyboardService
 
             // Binding to seat0 makes libinput pick up every input device on that seat through
             // udev, including hot-plugged ones.
-            if (libinput_udev_assign_seat(li, "seat0") != 0)
+            if (libinput_udev_assign_seat(libinput, "seat0") != 0)
             {
                 log.LogError("Failed to assign seat", null);
-                libinput_unref(li);
+                libinput_unref(libinput);
                 udev_unref(udev);
                 return;
             }
 
             // Get the file descriptor
-            IntPtr fd = libinput_get_fd(li);
+            IntPtr fd = libinput_get_fd(libinput);
             // The fd is read once. libinput keeps the same descriptor for the whole life of the
             // context, so polling it in the loop is valid.
-            int fd_val = fd.ToInt32();
+            int fdValue = fd.ToInt32();
 
             // Prepare poll structure
             var pfd = new pollfd
             {
-                fd = fd_val,
+                fd = fdValue,
                 events = POLLIN,
                 revents = 0
             };
@@ -238,13 +238,13 @@ internal class LibInputKeyboardService
                     }
 
                     // Dispatch events
-                    libinput_dispatch(li);
+                    libinput_dispatch(libinput);
 
                     // Process all available events
                     IntPtr evt;
                     // Every queued event must be taken and destroyed, keyboard or not. Events left
                     // unread or undestroyed build up inside libinput.
-                    while ((evt = libinput_get_event(li)) != IntPtr.Zero)
+                    while ((evt = libinput_get_event(libinput)) != IntPtr.Zero)
                     {
                         // Check if it's a keyboard event
                         if (libinput_event_get_type(evt) == LIBINPUT_EVENT_KEYBOARD_KEY)
@@ -290,7 +290,7 @@ internal class LibInputKeyboardService
             {
                 // Runs whether the loop breaks on a poll error or throws, so the context is
                 // released before the udev handle it depends on.
-                libinput_unref(li);
+                libinput_unref(libinput);
                 udev_unref(udev);
                 Console.WriteLine("Cleanup completed");
             }

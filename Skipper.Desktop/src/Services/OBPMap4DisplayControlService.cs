@@ -9,7 +9,7 @@ internal class OBPMap4DisplayControlService : SerialDisplayControl
     private const int MinBrightness = 2;
     private const int MaxBrightness = 890;
 
-    public OBPMap4DisplayControlService() : base()
+    public OBPMap4DisplayControlService()
     {
         DisplayName = "OBP MAP4";
     }

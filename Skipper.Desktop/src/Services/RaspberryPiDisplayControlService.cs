@@ -1,4 +1,3 @@
-using Skipper.Desktop.Services;
 using System;
 using System.Threading.Tasks;
 

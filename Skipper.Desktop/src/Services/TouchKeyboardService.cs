@@ -34,12 +34,12 @@ public class TouchKeyboardService
         {
             // Detaching first stops an earlier TextBox from hiding the keyboard when it loses
             // focus later.
-            _currentTextBox.LostFocus -= currentTextBox_LostFocus;
+            _currentTextBox.LostFocus -= CurrentTextBox_LostFocus;
         }
 
         _currentTextBox = textBox;
 
-        _currentTextBox.LostFocus += currentTextBox_LostFocus;
+        _currentTextBox.LostFocus += CurrentTextBox_LostFocus;
 
         // The keyboard is built once and then reused; adding or removing it from Children is what
         // shows or hides it.
@@ -81,11 +81,7 @@ public class TouchKeyboardService
         }
     }
 
-    private void TextBox_LostFocus(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-    {
-    }
-
-    private void currentTextBox_LostFocus(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    private void CurrentTextBox_LostFocus(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
     {
         HideKeyboard();
     }
@@ -101,7 +97,7 @@ public class TouchKeyboardService
         }
 
         if (_currentTextBox is not null)
-            _currentTextBox.LostFocus -= currentTextBox_LostFocus;
+            _currentTextBox.LostFocus -= CurrentTextBox_LostFocus;
         _currentTextBox = null;
     }
 
