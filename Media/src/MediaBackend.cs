@@ -277,17 +277,17 @@ internal abstract partial class MediaBackend<T> : IBackend, IMediaRecorderConsum
     {
         // Continuations run asynchronously so a caller awaiting this task never runs its code
         // inline on the worker and holds up the next item.
-        var work2 = new WorkItem(work, new TaskCompletionSource<bool>(
+        var item = new WorkItem(work, new TaskCompletionSource<bool>(
             TaskCreationOptions.RunContinuationsAsynchronously));
         // An unbounded channel refuses a write only after the writer is completed by
         // ShutdownAsync, and the caller then gets a cancelled task.
-        if (!_workQueue.Writer.TryWrite(work2))
+        if (!_workQueue.Writer.TryWrite(item))
         {
             // Unable to write to queue (queue stopped/full/etc).
             // Let caller know.
-            work2.Completion!.TrySetCanceled();
+            item.Completion!.TrySetCanceled();
         }
-        return work2.Completion!.Task;
+        return item.Completion!.Task;
     }
 
     /// <summary>
@@ -295,10 +295,10 @@ internal abstract partial class MediaBackend<T> : IBackend, IMediaRecorderConsum
     /// </summary>
     protected void Enqueue(Func<Task> work)
     {
-        var work2 = new WorkItem(work);
+        var item = new WorkItem(work);
         // Fire and forget: after shutdown the write is refused and the work is dropped without
         // notice.
-        _workQueue.Writer.TryWrite(work2);
+        _workQueue.Writer.TryWrite(item);
     }
 
     /// <summary>

@@ -10,12 +10,12 @@ using TerraFX.Interop.Vulkan;
 internal class VulkanContext
 {
     private readonly IVulkanPlatformGraphicsContext _context;
-    private static VulkanContext _context2;
+    private static VulkanContext s_current;
 
     public static VulkanContext Current
     {
-        get => _context2;
-        set => _context2 = value;
+        get => s_current;
+        set => s_current = value;
     }
 
     public VkDevice Device { get; }
