@@ -30,24 +30,16 @@ internal class BitmapPool : ResourceLeaseBase<FrameBuffer, PixelSize>
 	protected override FrameBuffer CreateBuffer(PixelSize size)
 	{
 		// At 96 DPI the image's logical size equals its pixel size.
-		return new FrameBuffer(this.Surface, new WriteableBitmap(size, new Avalonia.Vector(96.0, 96.0), new PixelFormat?(PixelFormat.Bgra8888), null));
+		return new FrameBuffer(this.Surface, new WriteableBitmap(size, new Avalonia.Vector(96.0, 96.0), PixelFormat.Bgra8888, null));
 	}
 
 	protected override void ReleaseBuffer(FrameBuffer target)
 	{
 		// Because the surface is shared, releasing any buffer disposes it for all buffers of this
 		// pool.
-		RenderSurface surface = this.Surface;
-		if (surface != null)
-		{
-			surface.Dispose();
-		}
+		this.Surface?.Dispose();
 		this.Surface = null;
-		Bitmap bitmap = (Bitmap)target.Image;
-		if (bitmap != null)
-		{
-			bitmap.Dispose();
-		}
+		((Bitmap)target.Image)?.Dispose();
 		target.Image = null;
 	}
 }

@@ -20,12 +20,12 @@ namespace Avalonia.Media.AVFoundation.Interop
 
 		public nint this[ulong index] => ValueAt(index);
 
-		static readonly nint selObjectAtIndex_Handle = Libobjc.sel_getUid("objectAtIndex:");
+		static readonly nint s_objectAtIndex = Libobjc.sel_getUid("objectAtIndex:");
 
 		/// <summary>
 		/// Indexes at or beyond Count raise a native exception.
 		/// </summary>
-		public virtual nint ValueAt(ulong index) => Libobjc.intptr_objc_msgSend(Handle, selObjectAtIndex_Handle, index);
+		public virtual nint ValueAt(ulong index) => Libobjc.intptr_objc_msgSend(Handle, s_objectAtIndex, index);
 
 		static readonly nint s_getObjects = Libobjc.sel_getUid("getObjects:range:");
 
