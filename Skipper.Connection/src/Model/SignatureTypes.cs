@@ -1,6 +1,6 @@
 namespace Skipper.Connection.Model
 {
-    // Types that only appear in ISignalKService signatures whose members no job calls.
+    // Types that only appear in ISignalKService signatures whose members the program does not call.
     public class BoatRoute { }
     public class ChartModel { }
     public class PathValue { }
