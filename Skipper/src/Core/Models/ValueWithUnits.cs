@@ -20,7 +20,7 @@ namespace Skipper.Core.Models
         public string LongName { get; set; }
     }
 
-    // Types that only appear in signatures whose members no job calls.
+    // Types that only appear in signatures whose members the program does not call.
     public class UnitPreset { }
     public class SuggestionsGroup { }
     public class SharedData { }
