@@ -19,7 +19,7 @@ using static Skipper.Tests.ShellTests;
 
 namespace Skipper.Tests;
 
-public class DesktopJobsTests
+public class DesktopTests
 {
     private static Button Key(TouchKeyboard keyboard, string label) =>
         keyboard.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == label);
