@@ -211,7 +211,7 @@ namespace Skipper.Core.Models
             ChildExpression expr = (ChildExpression)Activator.CreateInstance(property.PropertyType);
             expr.Value = controlModel.Control.GetProperty<string>(property.Name);
 
-            var result = new ControlPropertyInfo()
+            return new ControlPropertyInfo()
             {
                 Expression = expr,
                 ValueType = property.PropertyType.GetGenericArguments()[0],
@@ -224,8 +224,6 @@ namespace Skipper.Core.Models
                 AllowBinding = false,
                 Value = expr.Value,
             };
-
-            return result;
         }
 
 
@@ -236,7 +234,7 @@ namespace Skipper.Core.Models
         {
             ChildExpression expr = (ChildExpression)Activator.CreateInstance(property.PropertyType);
 
-            var result = new ControlPropertyInfo()
+            return new ControlPropertyInfo()
             {
                 Expression = expr,
                 ValueType = property.PropertyType.GetGenericArguments()[0],
@@ -247,8 +245,6 @@ namespace Skipper.Core.Models
                 AllowBinding = false,
                 Value = expr.Value,
             };
-
-            return result;
         }
 
         public static IList<ControlPropertyInfo> GetProperties(SkipperControlModel instance)

@@ -28,11 +28,10 @@ namespace Skipper.Core.Runtime
         public static Execution FromInstruction(Instruction instruction)
         {
             string action = (instruction.GetArgument(0) as Text)?.Value ?? "";
-            var ret = new ActionExecution()
+            return new ActionExecution()
             {
                 _action = ActionDefinition.FromString(action)
-            };   
-            return ret;
+            };
         }
 
         /// <summary>
@@ -52,11 +51,11 @@ namespace Skipper.Core.Runtime
             descriptor.Kind = kind;
             descriptor.Arguments = new ArgumentDescriptor[]
             {
-            new ActionDefinitionArgumentDescriptor()
-            {
-            Name="Action",
-              Description="The action to execute."
-            }
+                new ActionDefinitionArgumentDescriptor()
+                {
+                    Name="Action",
+                    Description="The action to execute."
+                }
             };
             return descriptor;
         }
